@@ -1,0 +1,196 @@
+namespace DecryptService {
+    using System;
+    using System.Linq;
+    using System.Text;
+    using JalleTro;
+
+    public class DecryptClient {
+        // Known test BDK, for demo mode only.
+        private const string DEMO_BDK = "0123456789ABCDEFFEDCBA9876543210";
+
+        private static string ByteArrayToHexString(byte[] data) {
+            return BitConverter.ToString(data).Replace("-", "");
+        }
+        private static byte[] HexStringToByteArray(string hex) {
+            byte[] data = null;
+
+            // pad with a 0 char if the string is odd aligned
+            if (hex.Length % 2 == 1)
+                hex = '0' + hex;
+
+            if (hex.Length > 0)
+                data = new byte[hex.Length / 2];
+            for (int i = 0; i < hex.Length; i += 2) {
+                string s = hex.Substring(i, 2);
+                try {
+                    data[i / 2] = byte.Parse(s, System.Globalization.NumberStyles.HexNumber);
+                } catch (Exception ex) { data[i / 2] = 0x00; }
+            }
+            return data;
+        }
+        public DecryptResponse DecryptData(DecryptRequest request) {
+
+            // convert the hex BDK to a byte array
+            byte[] BDK = HexStringToByteArray(DEMO_BDK);
+            // convert the hex KSN of the request to a byte array
+            byte[] hexKSN = HexStringToByteArray(request.KSN);
+
+            byte[] DEK = new byte[8];
+            byte[] MEK = new byte[8];
+            string errMsg = "";
+
+            // DUKPT derives unique key for every transaction using the encrypted data's received KSN
+
+            if (request.KeyType == KeyVariantEnum.Data) {
+                ZaldaFen.DUKPT_DeriveCurrentDataRequesteKey(
+                  hexKSN, BDK, DEK, MEK, ref errMsg);
+            } else if (request.KeyType == KeyVariantEnum.Pin) {
+                ZaldaFen.DUKPT_DeriveCurrentPINeKey(
+                  hexKSN, BDK, DEK, MEK, ref errMsg);
+            }
+
+            // form the 16-byte triple DES key from both key halves
+            byte[] threeDesKey = new byte[16];
+            Array.Copy(DEK, threeDesKey, 8);
+            Array.Copy(MEK, 0, threeDesKey, 8, 8);
+
+            byte[] iv = new byte[8];
+            int decLen;
+            try {
+                // pad the input string with 0's until a 16-char multiple 
+                // to prepare it for the 3DES operation
+                decLen = (request.EncryptedData.Length + 15) / 16 * 16;
+                byte[] inputHex = HexStringToByteArray(request.EncryptedData.PadRight(decLen, '0'));
+
+                byte[] outputHex = new byte[inputHex.Length];
+                ZaldaFen.TripleDecryptDataCBC(threeDesKey, iv, inputHex, inputHex.Length, outputHex, ref decLen);
+
+                DecryptResponse response = new DecryptResponse();
+                response.DecryptedData = ByteArrayToHexString(outputHex);
+
+                return response;
+            } catch (Exception ex) {
+                DecryptResponse response = new DecryptResponse();
+                response.DecryptedData = "";
+                return response;
+            }
+        }
+
+        public GenerateMACResponse GenerateMac(GenerateMacRequest request) {
+            // convert the hex BDK to a byte array
+            byte[] BDK = HexStringToByteArray(DEMO_BDK);
+            // convert the hex KSN of the request to a byte array
+            byte[] hexKSN = HexStringToByteArray(request.KSN);
+
+            byte[] DEK = new byte[8];
+            byte[] MEK = new byte[8];
+            string errMsg = "";
+
+            if (request.KeyDerivationType == KeyDerivationEnum.DUKPT) {
+                ZaldaFen.DUKPT_DeriveCurrentMACReqKey(hexKSN, BDK, DEK, MEK, ref errMsg);
+            } else if (request.KeyDerivationType == KeyDerivationEnum.IKS) {
+                // step 1
+                byte[] test = {
+                                  0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0xFF, 0x00,
+                                  0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0xFF, 0x00
+                              };
+
+                // step 2
+                byte[] test2 = new byte[16];
+                for (int i = 0; i < 16; i++)
+                    test2[i] = (byte)(BDK[i] ^ test[i]);
+
+                // step 3
+                Array.Copy(test2, 0, DEK, 0, 8);
+                Array.Copy(test2, 8, MEK, 0, 8);
+            }
+
+            byte[] iv = new byte[8];
+
+            int macLen = (request.DataToMAC.Length + 15) / 16 * 16;
+            byte[] inputPlainData = HexStringToByteArray(request.DataToMAC.PadRight(macLen, '0'));
+            byte[] intermediateOutputHex = new byte[inputPlainData.Length];
+            byte[] outputMac = new byte[8];
+
+            ZaldaFen.CalculateCBC_MAC(DEK, MEK, iv, inputPlainData, intermediateOutputHex, outputMac);
+
+            GenerateMACResponse response = new GenerateMACResponse();
+            response.MACedString = ByteArrayToHexString(outputMac);
+
+            return response;
+        }
+        public DecryptCardSwipeResponse DecryptCardSwipe(DecryptCardSwipeRequest request) {
+
+            // convert the hex BDK to a byte array
+            byte[] BDK = HexStringToByteArray(DEMO_BDK);
+            // convert the hex KSN of the encrypted card swipe to a byte array
+            byte[] hexKSN = HexStringToByteArray(request.EncryptedCardSwipe.KSN);
+
+            byte[] DEK = new byte[8];
+            byte[] MEK = new byte[8];
+            string errMsg = "";
+
+            // DUKPT derives unique key for every transaction using the encrypted data's received KSN
+            ZaldaFen.DUKPT_DeriveCurrentPINeKey(hexKSN, BDK, DEK, MEK, ref errMsg);
+
+            // form the 16-byte triple DES key from both key halves
+            byte[] threeDesKey = new byte[16];
+            Array.Copy(DEK, threeDesKey, 8);
+            Array.Copy(MEK, 0, threeDesKey, 8, 8);
+
+            byte[] iv = new byte[8];
+            int decLen = 0;
+            string Track1 = "";
+            // each of the four payloads (3 tracks & magneprint) is handled separately, so if one is not populated, we just go on
+            try {
+                decLen = (request.EncryptedCardSwipe.Track1.Length + 15) / 16 * 16;
+                byte[] inputHex = HexStringToByteArray(request.EncryptedCardSwipe.Track1.PadRight(decLen, '0'));
+
+                byte[] outputHex = new byte[inputHex.Length];
+                ZaldaFen.TripleDecryptDataCBC(threeDesKey, iv, inputHex, inputHex.Length, outputHex, ref decLen);
+                Track1 = System.Text.Encoding.ASCII.GetString(outputHex);
+            } catch (Exception ex) { }
+
+            string Track2 = "";
+            try {
+                decLen = (request.EncryptedCardSwipe.Track2.Length + 15) / 16 * 16;
+                byte[] inputHex = HexStringToByteArray(request.EncryptedCardSwipe.Track2.PadRight(decLen, '0'));
+
+                byte[] outputHex = new byte[inputHex.Length];
+                ZaldaFen.TripleDecryptDataCBC(threeDesKey, iv, inputHex, inputHex.Length, outputHex, ref decLen);
+                Track2 = System.Text.Encoding.ASCII.GetString(outputHex);
+            } catch (Exception ex) { }
+
+            string Track3 = "";
+            try {
+                decLen = (request.EncryptedCardSwipe.Track3.Length + 15) / 16 * 16;
+                byte[] inputHex = HexStringToByteArray(request.EncryptedCardSwipe.Track3.PadRight(decLen, '0'));
+
+                byte[] outputHex = new byte[inputHex.Length];
+                ZaldaFen.TripleDecryptDataCBC(threeDesKey, iv, inputHex, inputHex.Length, outputHex, ref decLen);
+                Track3 = System.Text.Encoding.ASCII.GetString(outputHex);
+            } catch (Exception ex) { }
+
+            string MagnePrint = "";
+            try {
+                decLen = (request.EncryptedCardSwipe.MagnePrint.Length + 15) / 16 * 16;
+                byte[] inputHex = HexStringToByteArray(request.EncryptedCardSwipe.MagnePrint.PadRight(decLen, '0'));
+
+                byte[] outputHex = new byte[inputHex.Length];
+                ZaldaFen.TripleDecryptDataCBC(threeDesKey, iv, inputHex, inputHex.Length, outputHex, ref decLen);
+                MagnePrint = ByteArrayToHexString(outputHex);
+            } catch (Exception ex) { }
+
+            DecryptCardSwipeResponse response = new DecryptCardSwipeResponse {
+                DecryptedCardSwipe = new DecryptedCardSwipe {
+                    Track1 = Track1,
+                    Track2 = Track2,
+                    Track3 = Track3,
+                    MagnePrint = MagnePrint,
+                }
+            };
+
+            return response;
+        }
+    }
+}

@@ -1,0 +1,64 @@
+namespace DecryptService {
+    using System.Xml.Serialization;
+
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("svcutil", "4.6.1590.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://schemas.datacontract.org/2004/07/DecryptService")]
+    public partial class GenerateMacRequest : GenericRalberixInputs {
+        
+        private Authentication AuthenticationField;
+        
+        private string DataToMACField;
+        
+        private string KSNField;
+        
+        private KeyDerivationEnum KeyDerivationTypeField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public Authentication Authentication {
+            get {
+                return this.AuthenticationField;
+            }
+            set {
+                this.AuthenticationField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public string DataToMAC {
+            get {
+                return this.DataToMACField;
+            }
+            set {
+                this.DataToMACField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public string KSN {
+            get {
+                return this.KSNField;
+            }
+            set {
+                this.KSNField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public KeyDerivationEnum KeyDerivationType {
+            get {
+                return this.KeyDerivationTypeField;
+            }
+            set {
+                this.KeyDerivationTypeField = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,17 @@
+namespace DecryptService
+{
+    /// <summary>
+    /// Selects how the decryption key is obtained: one fixed key, or a per-transaction DUKPT key.
+    /// </summary>
+    public enum KeyDerivationEnum
+    {
+        Fixed,
+        DUKPT,
+    }
+
+    public enum KeyVariantEnum
+    {
+        Pin,
+        Data,
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using System.Windows.Forms;
+using TelsaLio.MTPPSCRA;
+using System.Text;
+
+namespace MTPPSCRACS_Demo
+{
+    class TSendBigBlockData : TEST_MTPPSCRA
+    {
+        public
+        TSendBigBlockData() : base("sendBigBlockData") { }
+
+        public override void
+        execute()
+        {
+            byte[] custString = System.Text.Encoding.ASCII.GetBytes("Contoso - Welcome");
+            byte[] first, Second;
+            byte[] display_Message ={ 0x01, 0x00, 0x10, 0x10, 0x10, 0x00 };//default
+
+            // Byte 1 holds the text length plus 5. For this 17-character text it is 22.
+            display_Message[1] = (byte)(custString.Length + 5);
+            first = display_Message;
+            Second = custString;
+            var final = new byte[first.Length + Second.Length];
+            Array.Copy(first, final, first.Length);
+            Array.Copy(Second, 0, final, first.Length, Second.Length);
+            // The message block must be sent before setDisplayMessage with id 255, which displays
+            // it. Only the second call's result decides the early release.
+            retCode = m_IPAD.sendBigBlockData(7, final, ref opStatus);
+            retCode = m_IPAD.setDisplayMessage(2, 255, ref opStatus);
+            if ((retCode != 0) || (opStatus != 0))
+                Busy = false;
+        }//execute
+
+        public override void onDisplayRequestComplete(byte lpData)
+        {
+            base.onDisplayRequestComplete(lpData);
+            Busy = false;
+        }
+    }
+}
