@@ -6,6 +6,7 @@ namespace DecryptService
     public enum KeyDerivationEnum
     {
         Fixed,
+        IKS = Fixed,
         DUKPT,
     }
 

@@ -140,18 +140,18 @@ namespace JalleTro
             int ret = -1;
             try
             {
-                // The enum's numeric value (1 or 3) is passed through as the DES type, and the
-                // operation's value (0 encrypt, 1 decrypt) as the direction; any other type leaves
-                // ret at -1.
+                // The DES type picks the native call; the operation's value (0 encrypt, 1 decrypt)
+                // is the direction and the cipher mode's value (0 ECB, 1 CBC) the mode; any other
+                // type leaves ret at -1.
                 if (enumDESType == DES_Type.SINGLE_DES)
                 {
                     ret = DUKPT3D.DUKPT3D_Decipher1Data(key, key.Length, IV, IV.Length, inputData, inputLen, outputData,
-                               ref outputLen, (int)enumDESOp, (int)enumDESType);
+                               ref outputLen, (int)enumDESOp, (int)cipherMode);
                 }
                 else if (enumDESType == DES_Type.TRIPLE_DES)
                 {
                     ret = DUKPT3D.DUKPT3D_DecipherData(key, key.Length, IV, IV.Length, inputData, inputLen, outputData,
-                               ref outputLen, (int)enumDESOp, (int)enumDESType);
+                               ref outputLen, (int)enumDESOp, (int)cipherMode);
                 }
             }
             catch
