@@ -4,6 +4,7 @@
 #   ./build.sh                 build everything
 #   ./build.sh test            build, then run all tests under Mono and Xvfb
 #   ./build.sh example ARGS    run the 001 DecryptService example
+#   ./build.sh reader [ARGS]   run the reader stand-in (stubs/Reader)
 set -euo pipefail
 cd "$(dirname "$0")"
 export LD_LIBRARY_PATH="$PWD/build/native${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
@@ -24,5 +25,6 @@ case "${1:-build}" in
         xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" "$(bin Tests dll)" -parallel none
         ;;
     example) shift; mono "$(bin DecryptExample)" "$@" ;;
-    *) echo "usage: $0 [build|test|example ARGS]"; exit 1 ;;
+    reader) shift; mono "$(bin Reader)" "$@" ;;
+    *) echo "usage: $0 [build|test|example ARGS|reader ARGS]"; exit 1 ;;
 esac

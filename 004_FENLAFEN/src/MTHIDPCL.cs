@@ -4,13 +4,6 @@ using System.Linq;
 using System.IO;
 using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Storage;
-using Windows.Foundation.Collections;
-using Windows.UI.Xaml.Data;
-using Windows.UI.Xaml.Input;
-using Windows.UI.Xaml.Media;
-using Windows.UI.Xaml.Navigation;
-using Windows.UI.Core;
-using Windows.UI.Xaml;
 using Windows.Storage.Streams;
 
 using Windows.Devices.Enumeration;

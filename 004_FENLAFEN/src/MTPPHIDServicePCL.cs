@@ -283,12 +283,12 @@ namespace FENLAFEN
         {
             if (m_hidDevice != null)
             {
-                // Close is not awaited. The state becomes DETACHED and the device reference is
-                // dropped whatever Close does.
+                // Close returns nothing to wait for. The state becomes DETACHED and the device
+                // reference is dropped whatever Close does.
                 setState(MTServiceState.STATE_DISCONNECTING);
                 try
                 {
-                    Task<bool> t = m_hidDevice.Close();
+                    m_hidDevice.Close();
                 }
                 catch
                 {

@@ -122,6 +122,10 @@ namespace FENLAFEN
                 newAddress = newAddress.Substring(TCP_HEADER.Length);
             }
 
+            int index = newAddress.IndexOfAny(new char[] { '/', '\\' });
+            if (index >= 0)
+                newAddress = newAddress.Substring(0, index);
+
             int indexPort = newAddress.IndexOf(':');
             if (indexPort >= 0)
             {
@@ -129,10 +133,6 @@ namespace FENLAFEN
                 port_number = UInt32.Parse(newAddress.Substring(indexPort + 1)).ToString();
                 newAddress = newAddress.Substring(0, indexPort);
             }
-
-            int index = newAddress.IndexOfAny(new char[] { '/', '\\' });
-            if (index >= 0)
-                newAddress = newAddress.Substring(0, index);
 
             ip_address = newAddress;
             base.setAddress(address);

@@ -71,6 +71,18 @@ namespace FENLAFEN.Win32
 		/// </summary>
 		internal const int HIDP_STATUS_SUCCESS = (0x11 << 16);
 
+		[StructLayout(LayoutKind.Sequential)]
+		internal struct HiddAttributes
+		{
+			internal int Size;
+			internal ushort VendorID;
+			internal ushort ProductID;
+			internal ushort VersionNumber;
+		}
+
+		[DllImport("hid.dll", SetLastError = true)]
+		internal static extern bool HidD_GetAttributes(IntPtr hFile, ref HiddAttributes attributes);
+
 		[DllImport("hid.dll", SetLastError = true)]
 		internal static extern void HidD_GetHidGuid(out Guid gHid);
 

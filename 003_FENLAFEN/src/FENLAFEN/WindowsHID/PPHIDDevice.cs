@@ -12,7 +12,7 @@ namespace FENLAFEN.WindowsHID
 {
     abstract internal class PPHIDDevice : Win32HID, IDisposable
     {
-        internal DeviceInfo m_DeviceInfo = new DeviceInfo();
+        internal HIDDeviceInfo m_DeviceInfo = new HIDDeviceInfo();
 
         private FileStream m_fileStream;
         private int m_inputReportLength;
@@ -181,7 +181,7 @@ namespace FENLAFEN.WindowsHID
                 {
                     // A valid handle stays open on this path. m_hHandle is not reset before the
                     // throw.
-                    throw HIDDeviceException.GenerateWithWinError("GetPreparsedData failed");
+                    throw JalleTro.JalleTroException.GenerateWithWinError("GetPreparsedData failed");
                 }
             }
             else
