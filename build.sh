@@ -5,6 +5,7 @@
 #   ./build.sh test            build, then run all tests under Mono and Xvfb
 #   ./build.sh example ARGS    run the 001 DecryptService example
 #   ./build.sh reader [ARGS]   run the reader stand-in (stubs/Reader)
+#   ./build.sh demo            run the demo window (002)
 set -euo pipefail
 cd "$(dirname "$0")"
 export LD_LIBRARY_PATH="$PWD/build/native${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
@@ -26,5 +27,6 @@ case "${1:-build}" in
         ;;
     example) shift; mono "$(bin DecryptExample)" "$@" ;;
     reader) shift; mono "$(bin Reader)" "$@" ;;
-    *) echo "usage: $0 [build|test|example ARGS|reader ARGS]"; exit 1 ;;
+    demo) mono "$(bin MTPPSCRACS_Demo)" ;;
+    *) echo "usage: $0 [build|test|example ARGS|reader ARGS|demo]"; exit 1 ;;
 esac

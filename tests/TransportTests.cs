@@ -113,8 +113,14 @@ namespace Tests
             service.connect();
             Assert.True(ReaderFixture.Eventually(() => service.getState() == MTServiceState.STATE_CONNECTED));
             fixture.Reader.Dispose();
-            fixture.Reader.Start();
-            Assert.True(ReaderFixture.Eventually(() => service.getState() == MTServiceState.STATE_DISCONNECTED));
+            try
+            {
+                Assert.True(ReaderFixture.Eventually(() => service.getState() == MTServiceState.STATE_DISCONNECTED));
+            }
+            finally
+            {
+                fixture.Reader.Start();
+            }
         }
 
         [Fact]

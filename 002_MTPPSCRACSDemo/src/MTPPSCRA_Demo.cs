@@ -22,7 +22,7 @@ namespace MTPPSCRACS_Demo
         {
             printMessage(string.Format("{0} -> {1}: ", MethodInfo.GetCurrentMethod().Name, FUNCTION_NAME));
             byte[] data = m_IPAD.requestDeviceConfigurationForInformation(ref opStatus);
-            printMessage(string.Format("{0} -> {1} : status={2}, data={3}\r\n", MethodInfo.GetCurrentMethod().Name, FUNCTION_NAME, opStatus, CommonUtil.ToHexString(data)));
+            printMessage(string.Format("{0} -> {1} : status={2}, data={3}\r\n", MethodInfo.GetCurrentMethod().Name, FUNCTION_NAME, opStatus, TelsaLio.utils.ByteArrayToHexString(data)));
         }
         /// <summary>
         /// Always passes false for wait, so the base class never blocks waiting for a callback that
@@ -113,7 +113,7 @@ namespace MTPPSCRACS_Demo
 
             // Fixed request payload, converted from hex; it is passed to the device unchanged.
             string requestString = "03081338250059657307703825004E6F1A401E150041636365707420446562697420243535352E30303F";
-            byte[] sendData = CommonUtil.ToByteArray(requestString);
+            byte[] sendData = TelsaLio.utils.HexStringToByteArray(requestString);
             // The block must be accepted (retCode 0) before requestResponse is issued; otherwise
             // the prompt step is skipped.
             retCode = m_IPAD.sendBigBlockData(6, sendData, ref opStatus);
@@ -378,7 +378,7 @@ namespace MTPPSCRACS_Demo
         }
         public override void onDataReady(byte[] data)
         {
-            printMessage(string.Format("{0} : data={1}\r\n", MethodInfo.GetCurrentMethod().Name, CommonUtil.ToHexString(data)));
+            printMessage(string.Format("{0} : data={1}\r\n", MethodInfo.GetCurrentMethod().Name, TelsaLio.utils.ByteArrayToHexString(data)));
         }
     }
     class TGetKeyInfo : TEST_MTPPSCRA
@@ -626,7 +626,7 @@ namespace MTPPSCRACS_Demo
             int tempLen = 0;
             // The header states an 8-byte serial (0x08) and places FA at offset 23, so the serial
             // is expected to convert to exactly 8 bytes.
-            byte[] sn = CommonUtil.ToByteArray(m_IPAD.getDeviceSerial());
+            byte[] sn = TelsaLio.utils.HexStringToByteArray(m_IPAD.getDeviceSerial());
             if (data == null)
             {
                 data = new byte[0];
@@ -677,7 +677,7 @@ namespace MTPPSCRACS_Demo
         /// </summary>
         private void UpdateTag(string tag, int tagType, int database, string display)
         {
-            byte[] data = BuildTLVPackage(CommonUtil.ToByteArray(tag));
+            byte[] data = BuildTLVPackage(TelsaLio.utils.HexStringToByteArray(tag));
 
             EMV_DATA emvData = new EMV_DATA(1000);
             int op_status = 0;

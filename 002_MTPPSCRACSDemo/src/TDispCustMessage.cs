@@ -15,7 +15,7 @@ namespace MTPPSCRACS_Demo
         execute()
         {
             string hexCreditOnly = "03081338250059657307703825004E6F1A401E150041636365707420446562697420243535352E30303F";
-            byte[] display_Message = CommonUtil.ToByteArray(hexCreditOnly);
+            byte[] display_Message = TelsaLio.utils.HexStringToByteArray(hexCreditOnly);
 
             // Only the requestResponse return code is checked, because retCode from
             // sendBigBlockData is overwritten.

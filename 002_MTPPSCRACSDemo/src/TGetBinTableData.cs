@@ -16,7 +16,7 @@ namespace MTPPSCRACS_Demo
             {
                 // Busy is cleared only on success. When an exception is thrown, it is only logged.
                 byte[] retData = m_IPAD.getBINTableData();
-                printMessage(String.Format("\r\n{0}: data={1}\r\n", FUNCTION_NAME, CommonUtil.ToHexString(retData)));
+                printMessage(String.Format("\r\n{0}: data={1}\r\n", FUNCTION_NAME, TelsaLio.utils.ByteArrayToHexString(retData)));
                 Busy = false;
             }
             catch (Exception e)

@@ -16,7 +16,7 @@ namespace MTPPSCRACS_Demo
             byte[] reData = new byte[46]; 
 
             reData = m_IPAD.requestChallengeAndSessionForInformation();
-            printMessage(string.Format("{0} -> {1} : data={2}\r\n", MethodBase.GetCurrentMethod().Name, FUNCTION_NAME, CommonUtil.ToHexString(reData)));
+            printMessage(string.Format("{0} -> {1} : data={2}\r\n", MethodBase.GetCurrentMethod().Name, FUNCTION_NAME, TelsaLio.utils.ByteArrayToHexString(reData)));
             // A null result is recorded as return code 7, and Busy is not touched.
             if (reData == null)
                 retCode = 7;

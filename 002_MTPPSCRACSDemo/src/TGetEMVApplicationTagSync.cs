@@ -30,7 +30,7 @@ namespace MTPPSCRACS_Demo
             printMessage(String.Format("{0} -> {1}: retCode = {2}\r\n", MethodBase.GetCurrentMethod().Name, FUNCTION_NAME, retCode));
 
             //treat the received data like a synchronous emvData
-            printMessage(String.Format("\r\n{0} : OpStatus={1}, data={2}\r\n", MethodBase.GetCurrentMethod().Name, emvStatus, CommonUtil.ToHexString(emvData.getData())));
+            printMessage(String.Format("\r\n{0} : OpStatus={1}, data={2}\r\n", MethodBase.GetCurrentMethod().Name, emvStatus, TelsaLio.utils.ByteArrayToHexString(emvData.getData())));
             opStatus = m_IPAD.getStatusCode();
             Busy = false;
         }//execute

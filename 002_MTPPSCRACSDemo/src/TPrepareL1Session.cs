@@ -13,7 +13,7 @@ namespace MTPPSCRACS_Demo
         {
             // The challenge is logged before the confirm step.
             byte[] cR = m_IPAD.requestChallengeAndSessionKey();
-            printMessage(String.Format("{0} -> {1} -> (requestChallengeAndSessionKey): data={2}\r\n", MethodBase.GetCurrentMethod().Name, FUNCTION_NAME, CommonUtil.ToHexString(cR)));
+            printMessage(String.Format("{0} -> {1} -> (requestChallengeAndSessionKey): data={2}\r\n", MethodBase.GetCurrentMethod().Name, FUNCTION_NAME, TelsaLio.utils.ByteArrayToHexString(cR)));
             // The zero-filled key serial number, serial and auth buffers are sent as they are,
             // with session number 1.
             byte[] kSN = new byte[4];

@@ -77,8 +77,10 @@ namespace TelsaLio.MTPPSCRA
                 service = new MTPPHIDServicePCL();
             }
             stateSettled.Reset();
-            service.setCommandDataHandler(onServiceData);
-            service.setServiceStateHandler(onServiceState);
+            // a service closed earlier may still report: only the current one is heard
+            MTPPBaseService opened = service;
+            service.setCommandDataHandler(data => { if (opened == service) onServiceData(data); });
+            service.setServiceStateHandler(state => { if (opened == service) onServiceState(state); });
             if (address.Length > 0)
                 service.setAddress(address);
             service.connect();
@@ -96,8 +98,15 @@ namespace TelsaLio.MTPPSCRA
             MTPPBaseService closing = service;
             service = null;
             connected = false;
-            if (closing != null)
-                closing.disconnect();
+            try
+            {
+                if (closing != null)
+                    closing.disconnect();
+            }
+            catch (Exception)
+            {
+                // the link is already gone
+            }
             return RET_OK;
         }
 
