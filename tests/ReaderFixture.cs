@@ -61,13 +61,28 @@ namespace Tests
         }
 
         /// <summary>Runs a command as the Run button does, and returns what it logged.</summary>
-        public string Run(string functionName, Action<MTPPSCRADemo> settings = null)
+        public string Run(string functionName)
+        {
+            return RunOnWindow(() => Demo.runCommand(functionName));
+        }
+
+        /// <summary>Runs a command, set up past what its dialog would ask, as the window runs it.</summary>
+        public string Start(string functionName, Action<TEST_MTPPSCRA> setup)
+        {
+            return RunOnWindow(() =>
+            {
+                TEST_MTPPSCRA command = Demo.prepare(functionName);
+                setup(command);
+                return Demo.start(command);
+            });
+        }
+
+        private string RunOnWindow(Func<Thread> begin)
         {
             Thread running = OnWindow(() =>
             {
                 Demo.txtLog.Clear();
-                settings?.Invoke(Demo);
-                return Demo.runCommand(functionName);
+                return begin();
             });
             Assert.True(running == null || running.Join(TimeSpan.FromSeconds(30)));
             return OnWindow(() => Demo.txtLog.Text);

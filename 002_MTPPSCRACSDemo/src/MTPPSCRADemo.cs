@@ -148,6 +148,14 @@ namespace MTPPSCRACS_Demo
                 printMessage("Busy: " + running.FUNCTION_NAME + " is still running");
                 return null;
             }
+            TEST_MTPPSCRA command = prepare(functionName);
+            printMessage("Run " + functionName);
+            return command.showAppDialog() ? start(command) : null;
+        }
+
+        /// <summary>A new command with the window's device and the settings of its fields.</summary>
+        internal TEST_MTPPSCRA prepare(string functionName)
+        {
             TEST_MTPPSCRA command = (TEST_MTPPSCRA)Activator.CreateInstance(commands[functionName], true);
             command.m_IPAD = m_IPAD;
             command.m_userLogArea = this;
@@ -160,9 +168,13 @@ namespace MTPPSCRACS_Demo
             command.AMOUNT = txtAmount.Text.Trim();
             command.CARD_TYPE = (byte)number(txtCardType, command.CARD_TYPE);
             running = command;
-            printMessage("Run " + functionName);
-            if (!command.showAppDialog())
-                return null;
+            return command;
+        }
+
+        /// <summary>Runs a prepared command (its dialog done) on its own thread.</summary>
+        internal Thread start(TEST_MTPPSCRA command)
+        {
+            running = command;
             TEST_MTPPSCRA.Busy = true;
             Thread thread = new Thread(() => command.executeDelay(true, command.WAIT_TIME)) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
