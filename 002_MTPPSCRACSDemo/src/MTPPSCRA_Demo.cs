@@ -444,7 +444,7 @@ namespace MTPPSCRACS_Demo
     /// Loads tag settings from a user-chosen XML file and writes each non-empty tag to the reader,
     /// one request per tag.
     /// </summary>
-    class TUpdateEMVTagsFromXML : TEST_MTPPSCRA
+    public class TUpdateEMVTagsFromXML : TEST_MTPPSCRA
     {
         public TUpdateEMVTagsFromXML():base("updateEMVTagsFromXML")
         { }

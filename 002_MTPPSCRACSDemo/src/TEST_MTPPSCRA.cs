@@ -71,7 +71,7 @@ namespace MTPPSCRACS_Demo
             while (wait && Busy && DateTime.Now < deadline)
                 Thread.Sleep(50);
             if (wait && Busy)
-                printMessage(string.Format("{0}: no answer from the reader within {1} s", FUNCTION_NAME, timeOut));
+                printMessage(string.Format("{0}: no callback ended it within {1} s", FUNCTION_NAME, timeOut));
             Busy = false;
             printMessage(string.Format("{0} done: retCode={1}, opStatus={2}\r\n", FUNCTION_NAME, retCode, opStatus));
         }

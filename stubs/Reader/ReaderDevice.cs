@@ -368,36 +368,45 @@ namespace Reader
         public static List<byte[][]> Tlv(byte[] data)
         {
             List<byte[][]> items = new List<byte[][]>();
-            int i = 0;
-            while (i < data.Length)
+            for (int i = 0; i < data.Length; )
             {
                 if (data[i] == 0x00 || data[i] == 0xFF)
                 {
                     i++;
                     continue;
                 }
-                int start = i;
-                if ((data[i++] & 0x1F) == 0x1F)
-                    while (i < data.Length && (data[i++] & 0x80) != 0) { }
-                int tagEnd = i;
-                if (i >= data.Length)
+                byte[][] item = Item(data, ref i);
+                if (item == null)
                     return null;
-                int length = data[i++];
-                if (length == 0x81 && i < data.Length)
-                    length = data[i++];
-                else if (length == 0x82 && i + 1 < data.Length)
-                {
-                    length = data[i] << 8 | data[i + 1];
-                    i += 2;
-                }
-                else if (length > 0x7F)
-                    return null;
-                if (i + length > data.Length)
-                    return null;
-                items.Add(new[] { data.Skip(start).Take(tagEnd - start).ToArray(), data.Skip(i).Take(length).ToArray(), data.Skip(start).Take(i + length - start).ToArray() });
-                i += length;
+                items.Add(item);
             }
             return items;
+        }
+
+        /// <summary>The item at i as [tag, value, whole item], moving i past it; null when malformed.</summary>
+        private static byte[][] Item(byte[] data, ref int i)
+        {
+            int start = i;
+            if ((data[i++] & 0x1F) == 0x1F)
+                while (i < data.Length && (data[i++] & 0x80) != 0) { }
+            int tagEnd = i;
+            if (i >= data.Length)
+                return null;
+            int length = data[i++];
+            if (length == 0x81 && i < data.Length)
+                length = data[i++];
+            else if (length == 0x82 && i + 1 < data.Length)
+            {
+                length = data[i] << 8 | data[i + 1];
+                i += 2;
+            }
+            else if (length > 0x7F)
+                return null;
+            if (i + length > data.Length)
+                return null;
+            byte[][] item = { data.Skip(start).Take(tagEnd - start).ToArray(), data.Skip(i).Take(length).ToArray(), data.Skip(start).Take(i + length - start).ToArray() };
+            i += length;
+            return item;
         }
 
         private static byte[] Find(List<byte[][]> items, string tag)
@@ -410,10 +419,12 @@ namespace Reader
         /// with padding and MAC after it; null when malformed.</summary>
         public static byte[] Signed(byte[] block)
         {
-            if (block.Length < 2)
+            if (block.Length < 6 || block[2] != 0xF9)
                 return null;
-            byte[] outer = Find(Tlv(block.Skip(2).Take(block[0] << 8 | block[1]).ToArray()), "F9");
-            return outer == null ? null : Find(Tlv(outer), "FA");
+            // F9's items are read up to the block's own length, which holds where F9's falls short
+            int end = Math.Min(block.Length, 2 + (block[0] << 8 | block[1]));
+            int start = 3 + (block[3] == 0x81 ? 2 : block[3] == 0x82 ? 3 : 1);
+            return start > end ? null : Find(Tlv(block.Skip(start).Take(end - start).ToArray()), "FA");
         }
 
         private byte SetTags(ReaderClient c, byte[] p)
