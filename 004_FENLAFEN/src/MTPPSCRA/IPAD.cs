@@ -83,7 +83,9 @@ namespace TelsaLio.MTPPSCRA
             service.setServiceStateHandler(state => { if (opened == service) onServiceState(state); });
             if (address.Length > 0)
                 service.setAddress(address);
-            service.connect();
+            // the transports await inside: off the caller's thread, a window's thread that waits
+            // here is not asked to run their continuations
+            System.Threading.Tasks.Task.Run(() => opened.connect()).Wait();
             stateSettled.WaitOne(AnswerTimeout);
             if (!connected)
             {
@@ -250,7 +252,7 @@ namespace TelsaLio.MTPPSCRA
                 byte[] command = new byte[] { operation, id }.Concat(payload ?? new byte[0]).ToArray();
                 try
                 {
-                    link.sendData(command);
+                    System.Threading.Tasks.Task.Run(() => link.sendData(command)).Wait();
                 }
                 catch (Exception)
                 {
