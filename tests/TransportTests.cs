@@ -41,18 +41,23 @@ namespace Tests
             return found;
         }
 
+        /// <summary>Once connected, a SET is acknowledged and the GET after it answered.</summary>
+        void SerialComesBack(MTPPBaseService service)
+        {
+            Assert.True(ReaderFixture.Eventually(() => service.getState() == MTServiceState.STATE_CONNECTED));
+            service.sendData(new byte[] { SET, INFO, 5 });
+            Assert.Equal(new byte[] { 0x01, 0x00, INFO }, Next(0x01));
+            service.sendData(new byte[] { GET, INFO });
+            Assert.Equal("98AE18020C13010C", Encoding.ASCII.GetString(Next(INFO).Skip(2).ToArray()));
+        }
+
         [Fact]
         public void TcpCommandIsAcknowledgedAndAnsweredThroughTheDataHandler()
         {
             MTPPNETServicePCL service = Joined(new MTPPNETServicePCL());
             service.setAddress("ip://127.0.0.1:26/reader");
             service.connect();
-            Assert.True(ReaderFixture.Eventually(() => service.getState() == MTServiceState.STATE_CONNECTED));
-
-            service.sendData(new byte[] { SET, INFO, 5 });
-            Assert.Equal(new byte[] { 0x01, 0x00, INFO }, Next(0x01));
-            service.sendData(new byte[] { GET, INFO });
-            Assert.Equal("98AE18020C13010C", Encoding.ASCII.GetString(Next(INFO).Skip(2).ToArray()));
+            SerialComesBack(service);
 
             service.disconnect();
             Assert.Equal(new[] { MTServiceState.STATE_CONNECTING, MTServiceState.STATE_CONNECTED, MTServiceState.STATE_DISCONNECTING }, states.Take(3).ToArray());
@@ -90,16 +95,13 @@ namespace Tests
             MTPPHIDServicePCL.requestDeviceList((type, list) => listed = list);
             Assert.True(ReaderFixture.Eventually(() => listed != null));
             Assert.Equal("PIN Pad", Assert.Single(listed).Name);
+            MTPPNETServicePCL.requestDeviceList((type, list) => listed = list);
+            Assert.StartsWith(MTPPNETServicePCL.TCP_HEADER, Assert.Single(listed).Address);
 
             MTPPHIDServicePCL service = Joined(new MTPPHIDServicePCL());
             service.setAddress("USB://PIN Pad");
             service.connect();
-            Assert.True(ReaderFixture.Eventually(() => service.getState() == MTServiceState.STATE_CONNECTED));
-
-            service.sendData(new byte[] { SET, INFO, 5 });
-            Assert.Equal(new byte[] { 0x01, 0x00, INFO }, Next(0x01));
-            service.sendData(new byte[] { GET, INFO });
-            Assert.Equal("98AE18020C13010C", Encoding.ASCII.GetString(Next(INFO).Skip(2).ToArray()));
+            SerialComesBack(service);
 
             // an input report: the card swiped after a card request
             service.sendData(new byte[] { SET, (byte)INST.ID.REQUEST_CARD, 10, 0, 0 });

@@ -42,6 +42,21 @@ namespace Reader
 
         private void Listen(int port, Action<TcpClient> serve)
         {
+            // the port is shared with earlier connections still closing, but not with another reader
+            bool taken = true;
+            using (TcpClient probe = new TcpClient())
+            {
+                try
+                {
+                    probe.Connect(IPAddress.Loopback, port);
+                }
+                catch (SocketException)
+                {
+                    taken = false;
+                }
+            }
+            if (taken)
+                throw new InvalidOperationException("another reader listens on port " + port);
             TcpListener listener = new TcpListener(IPAddress.Loopback, port);
             listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
