@@ -466,7 +466,7 @@ namespace Reader
             return utils.HexStringToByteArray(tag).Concat(new[] { (byte)value.Length }).Concat(value).ToArray();
         }
 
-        private byte[] tagValue(int tagType, string tag, string otherwise)
+        private byte[] TagValue(int tagType, string tag, string otherwise)
         {
             List<byte[]> stored;
             byte[] value = tags.TryGetValue(tagType, out stored) ? stored.Select(t => Find(Tlv(t), tag)).FirstOrDefault(v => v != null) : null;
@@ -488,9 +488,9 @@ namespace Reader
             new Random().NextBytes(unpredictable);
             atc++;
             byte[] data = Item("9F02", amountBcd).Concat(Item("9F03", p.Skip(12).Take(6).ToArray()))
-                .Concat(Item("5F2A", tagValue(0, "5F2A", "0840"))).Concat(Item("9A", utils.HexStringToByteArray(DateTime.Now.ToString("yyMMdd"))))
+                .Concat(Item("5F2A", TagValue(0, "5F2A", "0840"))).Concat(Item("9A", utils.HexStringToByteArray(DateTime.Now.ToString("yyMMdd"))))
                 .Concat(Item("9C", new[] { p[3] })).Concat(Item("5A", utils.HexStringToByteArray(chipPan)))
-                .Concat(Item("4F", tagValue(0x80, "9F06", "A0000000031010"))).Concat(Item("9F36", new[] { (byte)(atc >> 8), (byte)atc }))
+                .Concat(Item("4F", TagValue(0x80, "9F06", "A0000000031010"))).Concat(Item("9F36", new[] { (byte)(atc >> 8), (byte)atc }))
                 .Concat(Item("9F37", unpredictable)).ToArray();
             byte[] cryptogram = new ZaldaFen().CMAC_Generate(CARD_KEY, data, data.Length);
             transaction = data.Concat(Item("9F26", cryptogram)).ToArray();
