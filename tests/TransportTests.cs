@@ -44,7 +44,7 @@ namespace Tests
         /// <summary>Once connected, a SET is acknowledged and the GET after it answered.</summary>
         void SerialComesBack(MTPPBaseService service)
         {
-            Assert.True(ReaderFixture.Eventually(() => service.getState() == MTServiceState.STATE_CONNECTED));
+            Assert.True(ReaderFixture.Eventually(() => states.LastOrDefault() == MTServiceState.STATE_CONNECTED));
             service.sendData(new byte[] { SET, INFO, 5 });
             Assert.Equal(new byte[] { 0x01, 0x00, INFO }, Next(0x01));
             service.sendData(new byte[] { GET, INFO });
@@ -113,11 +113,11 @@ namespace Tests
             // the device goes away while open
             service = Joined(new MTPPHIDServicePCL());
             service.connect();
-            Assert.True(ReaderFixture.Eventually(() => service.getState() == MTServiceState.STATE_CONNECTED));
+            Assert.True(ReaderFixture.Eventually(() => states.LastOrDefault() == MTServiceState.STATE_CONNECTED));
             fixture.Reader.Dispose();
             try
             {
-                Assert.True(ReaderFixture.Eventually(() => service.getState() == MTServiceState.STATE_DISCONNECTED));
+                Assert.True(ReaderFixture.Eventually(() => states.LastOrDefault() == MTServiceState.STATE_DISCONNECTED));
             }
             finally
             {
@@ -134,7 +134,7 @@ namespace Tests
                 // without an address, connect takes the first device and its name
                 MTPPHIDServicePCL service = Joined(new MTPPHIDServicePCL());
                 service.connect();
-                Assert.True(ReaderFixture.Eventually(() => service.getState() == MTServiceState.STATE_CONNECTED));
+                Assert.True(ReaderFixture.Eventually(() => states.LastOrDefault() == MTServiceState.STATE_CONNECTED));
 
                 service.sendData(new byte[] { SET, INFO, 2 });
                 Assert.Equal(new byte[] { 0x01, 0x00, INFO }, Next(0x01).Take(3));

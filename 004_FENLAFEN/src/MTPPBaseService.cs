@@ -48,11 +48,6 @@ namespace FENLAFEN
             m_serviceStateHandler = handler;
         }
 
-        public MTServiceState getState()
-        {
-            return m_state;
-        }
-
         protected void setState(MTServiceState state)
         {
             m_state = state;

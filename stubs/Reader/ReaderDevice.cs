@@ -121,22 +121,16 @@ namespace Reader
                 case INST.ID.ACK:
                     return OK;
                 case INST.ID.END_SESSION:
-                    generation++;
-                    sessionState = 0;
-                    pan = amount = "";
-                    transactionPending = false;
-                    Display("Welcome (message " + p[0] + ")");
-                    return OK;
-                case INST.ID.CANCEL:
-                    generation++;
-                    Display("Cancelled");
-                    return OK;
                 case INST.ID.RESET:
                     generation++;
                     sessionState = 0;
                     pan = amount = "";
                     transactionPending = false;
-                    Display("Restarting, firmware " + firmware);
+                    Display(id == INST.ID.RESET ? "Restarting, firmware " + firmware : "Welcome (message " + p[0] + ")");
+                    return OK;
+                case INST.ID.CANCEL:
+                    generation++;
+                    Display("Cancelled");
                     return OK;
                 case INST.ID.DEVICE_INFO:
                 case INST.ID.KERNEL_INFO:
