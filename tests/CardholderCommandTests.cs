@@ -77,6 +77,8 @@ namespace Tests
             Assert.Equal("Amount $12.34 Enter PIN", fixture.Reader.Device.Screen);
 
             Assert.Contains("setPAN done: retCode=0, opStatus=129", fixture.Start("setPAN", c => c.PAN = "12AB"));
+            // requestPIN sets its PAN first: a refused one is not kept, so no PIN block comes back
+            Assert.DoesNotContain("KSN,EPB", fixture.Start("requestPIN", c => c.PAN = "4012345678ABC9"));
         }
 
         [Theory]

@@ -50,6 +50,13 @@ namespace Tests
             fixture.OnWindow(() => { fixture.Demo.closeDevice(); return 0; });
             Assert.Contains("getDeviceInfo done: retCode=0, opStatus=1", fixture.Run("getDeviceInfo"));
 
+            // An address the transport cannot parse is logged, and Open can be pressed again
+            fixture.OnWindow(() => fixture.Demo.txtAddress.Text = "127.0.0.1:");
+            fixture.OnWindow(fixture.Demo.openDevice).Wait();
+            fixture.OnWindow(() => fixture.Demo.txtAddress.Text = "127.0.0.1");
+            Assert.True(ReaderFixture.Eventually(() => fixture.OnWindow(() => fixture.Demo.btnOpen.Enabled)));
+            Assert.Contains("openDevice(IP://127.0.0.1:) failed", fixture.OnWindow(() => fixture.Demo.txtLog.Text));
+
             fixture.Open(tcp: true);
             fixture.Reader.Dispose();
             try

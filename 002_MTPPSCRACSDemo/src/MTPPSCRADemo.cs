@@ -22,7 +22,7 @@ namespace MTPPSCRACS_Demo
         internal readonly RadioButton rbTcpIp = new RadioButton { Text = "TCP/IP", Checked = true, AutoSize = true };
         internal readonly RadioButton rbUsb = new RadioButton { Text = "USB", AutoSize = true };
         internal readonly TextBox txtAddress = new TextBox { Text = "127.0.0.1", Width = 140 };
-        private readonly Button btnOpen = new Button { Text = "Open" };
+        internal readonly Button btnOpen = new Button { Text = "Open" };
         private readonly Button btnClose = new Button { Text = "Close" };
         private readonly Label lblState = new Label { Text = "Not Open", AutoSize = true };
         internal readonly TextBox txtWaitTime = new TextBox { Text = "20", Width = 40 };
@@ -110,8 +110,15 @@ namespace MTPPSCRACS_Demo
             btnOpen.Enabled = false;
             return Task.Run(() =>
             {
-                int ret = m_IPAD.openDevice(rbTcpIp.Checked ? address : "");
-                printMessage(string.Format("openDevice({0}) = {1}", address, ret));
+                try
+                {
+                    int ret = m_IPAD.openDevice(rbTcpIp.Checked ? address : "");
+                    printMessage(string.Format("openDevice({0}) = {1}", address, ret));
+                }
+                catch (Exception ex)
+                {
+                    printMessage(string.Format("openDevice({0}) failed: {1}", address, ex.Message));
+                }
                 showState();
             });
         }

@@ -148,7 +148,10 @@ namespace Reader
                     return OK;
                 case INST.ID.SET_PAN:
                     pan = Encoding.ASCII.GetString(p);
-                    return pan.Length >= 13 && pan.All(char.IsDigit) ? OK : INVALID;
+                    if (pan.Length >= 13 && pan.All(char.IsDigit))
+                        return OK;
+                    pan = "";
+                    return INVALID;
                 case INST.ID.SET_AMOUNT:
                     decimal value;
                     string text = Encoding.ASCII.GetString(p, 1, p.Length - 1);
