@@ -89,6 +89,10 @@ namespace Tests
             Assert.Equal(RetailMac(Xor(Hex(CURRENT_KEY1), "000000000000FF00"), padded), dukpt.MACedString);
             GenerateMACResponse iks = client.GenerateMac(new GenerateMacRequest { KSN = KSN1, DataToMAC = data, KeyDerivationType = KeyDerivationEnum.IKS });
             Assert.Equal(RetailMac(Xor(Hex(BDK), "000000000000FF00"), padded), iks.MACedString);
+            // a BDK of the caller's own replaces the test BDK
+            const string OWN_BDK = "FEDCBA98765432100123456789ABCDEF";
+            iks = new DecryptClient(OWN_BDK).GenerateMac(new GenerateMacRequest { KSN = KSN1, DataToMAC = data, KeyDerivationType = KeyDerivationEnum.IKS });
+            Assert.Equal(RetailMac(Xor(Hex(OWN_BDK), "000000000000FF00"), padded), iks.MACedString);
         }
 
         [Fact]
@@ -157,7 +161,7 @@ namespace Tests
             byte[] key16 = Hex("0123456789ABCDEFFEDCBA9876543210");
             byte[] opt2 = new ZaldaFen().TDES_OPT2(key16, data);
             Assert.Equal(Hex(Tdes(key16, data, true)), Hex(opt2));
-            Assert.Equal(Hex(data.Take(8).ToArray()), Hex(new ZaldaFen().TDES_OPT2_Decrypt(key16, opt2.Take(8).ToArray())));
+            Assert.Equal(Hex(data), Hex(new ZaldaFen().TDES_OPT2_Decrypt(key16, opt2)));
 
             ulong single = 0;
             Assert.Equal(0, ZaldaFen.DoSingDesEncryption(ZaldaFen.ConvertByteArrayToUInt64(key8), ZaldaFen.ConvertByteArrayToUInt64(data), ref single));
@@ -185,7 +189,7 @@ namespace Tests
             Assert.Equal(Hex(z.CMAC_Generate(cmacKey, sealedData, 16)), Hex(sealedData.Skip(16).ToArray()));
             Assert.Equal(Hex(message), Hex(z.DecryptData(sessionKey, cmacKey, sealedData)));
             sealedData[3] ^= 1;
-            Assert.Empty(z.DecryptData(sessionKey, cmacKey, sealedData));
+            Assert.Null(z.DecryptData(sessionKey, cmacKey, sealedData));
         }
 
         [Fact]

@@ -5,8 +5,13 @@ namespace DecryptService {
     using JalleTro;
 
     public class DecryptClient {
-        // Known test BDK, for demo mode only.
+        // Known test BDK, for demo mode only: the default when the caller gives no BDK of its own.
         private const string DEMO_BDK = "0123456789ABCDEFFEDCBA9876543210";
+        private readonly string bdk;
+
+        public DecryptClient(string bdk = DEMO_BDK) {
+            this.bdk = bdk;
+        }
 
         private static string ByteArrayToHexString(byte[] data) {
             return BitConverter.ToString(data).Replace("-", "");
@@ -22,16 +27,14 @@ namespace DecryptService {
                 data = new byte[hex.Length / 2];
             for (int i = 0; i < hex.Length; i += 2) {
                 string s = hex.Substring(i, 2);
-                try {
-                    data[i / 2] = byte.Parse(s, System.Globalization.NumberStyles.HexNumber);
-                } catch (Exception ex) { data[i / 2] = 0x00; }
+                data[i / 2] = byte.Parse(s, System.Globalization.NumberStyles.HexNumber);
             }
             return data;
         }
         public DecryptResponse DecryptData(DecryptRequest request) {
 
             // convert the hex BDK to a byte array
-            byte[] BDK = HexStringToByteArray(DEMO_BDK);
+            byte[] BDK = HexStringToByteArray(bdk);
             // convert the hex KSN of the request to a byte array
             byte[] hexKSN = HexStringToByteArray(request.KSN);
 
@@ -70,15 +73,13 @@ namespace DecryptService {
 
                 return response;
             } catch (Exception ex) {
-                DecryptResponse response = new DecryptResponse();
-                response.DecryptedData = "";
-                return response;
+                throw JalleTroException.GenerateError("DecryptData failed: " + ex.Message);
             }
         }
 
         public GenerateMACResponse GenerateMac(GenerateMacRequest request) {
             // convert the hex BDK to a byte array
-            byte[] BDK = HexStringToByteArray(DEMO_BDK);
+            byte[] BDK = HexStringToByteArray(bdk);
             // convert the hex KSN of the request to a byte array
             byte[] hexKSN = HexStringToByteArray(request.KSN);
 
@@ -122,7 +123,7 @@ namespace DecryptService {
         public DecryptCardSwipeResponse DecryptCardSwipe(DecryptCardSwipeRequest request) {
 
             // convert the hex BDK to a byte array
-            byte[] BDK = HexStringToByteArray(DEMO_BDK);
+            byte[] BDK = HexStringToByteArray(bdk);
             // convert the hex KSN of the encrypted card swipe to a byte array
             byte[] hexKSN = HexStringToByteArray(request.EncryptedCardSwipe.KSN);
 

@@ -86,10 +86,12 @@ namespace JalleTro
         public byte[] DecryptData(byte[] SessionKey, byte[] SessionCMACKey, byte[] encdata)
         {
             // Fixed 1024-byte buffer: decLength goes in as the capacity and comes back as the
-            // length actually written, which SubArray then trims to.
+            // length actually written, which SubArray then trims to; a failed MAC check or
+            // decryption returns null.
             byte[] decData = new byte[1024];
             int decLength = 1024;
-            DUKPT3D.DecryptData(SessionKey, SessionKey.Length, SessionCMACKey, SessionCMACKey.Length, encdata, encdata.Length, decData, ref decLength);
+            if (DUKPT3D.DecryptData(SessionKey, SessionKey.Length, SessionCMACKey, SessionCMACKey.Length, encdata, encdata.Length, decData, ref decLength) != 0)
+                return null;
             return DUKPT3D.SubArray(decData, 0, decLength);
         }
 
@@ -119,10 +121,8 @@ namespace JalleTro
         {
             byte[] outData = new byte[(Y.Length + 8) * 2];
             int outDataLen = (Y.Length + 8) * 2;
-            byte[] IV = new byte[8];
-            // Decrypts in CBC mode with an all-zero IV, so only data produced with the same IV and
-            // mode round-trips.
-            TripleDecryptDataCBC(key, IV, Y, Y.Length, outData, ref outDataLen);
+            // Decrypts in ECB mode, as TDES_OPT2 encrypts.
+            TrippleDecryptDataECB(key, Y, Y.Length, outData, ref outDataLen);
             return DUKPT3D.SubArray(outData, 0, outDataLen);
         }
 
