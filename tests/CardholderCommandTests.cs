@@ -79,6 +79,12 @@ namespace Tests
             Assert.Contains("setPAN done: retCode=0, opStatus=129", fixture.Start("setPAN", c => c.PAN = "12AB"));
             // requestPIN sets its PAN first: a refused one is not kept, so no PIN block comes back
             Assert.DoesNotContain("KSN,EPB", fixture.Start("requestPIN", c => c.PAN = "4012345678ABC9"));
+
+            // with the reader closed setPAN fails, and requestPIN ends at once
+            fixture.OnWindow(() => { fixture.Demo.closeDevice(); return 0; });
+            string closed = fixture.Run("requestPIN");
+            Assert.Contains("setPAN: retCode=1", closed);
+            Assert.DoesNotContain("no callback ended it", closed);
         }
 
         [Theory]

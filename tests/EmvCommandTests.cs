@@ -47,7 +47,9 @@ namespace Tests
             Assert.Contains("Update App Tags slot 3 Tag:9F0902008C completed.", log);
             Assert.Contains("9F350122", fixture.Run("getEMVReaderTag"));
 
-            Assert.DoesNotContain("onDataReady", Update(command, "<TAGconfig><ReaderTags><ReaderTag>"));
+            // a malformed file is reported before anything of it is sent
+            Exception error = Assert.Throws<TargetInvocationException>(() => Update(command, "<TAGconfig><ReaderTags><ReaderTag>"));
+            Assert.StartsWith("Error while reading XML file", error.InnerException.Message);
         }
 
         /// <summary>What the command logs for the file, as its execute does once the user picked it.</summary>

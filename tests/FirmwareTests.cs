@@ -60,7 +60,8 @@ namespace Tests
                 Assert.NotNull(utility);
                 Assert.NotEqual(VersionOf(image), utility.getFirmwareVersion());
 
-                Assert.Equal(0, fixture.OnWindow(() => utility.UpdateIPAD((byte)IPADUtility.FWResetType.FWUpdateReset, file)));
+                // a second upload is refused while the first one runs
+                Assert.Equal(new[] { 0, -1 }, fixture.OnWindow(() => new[] { IPADUtility.FWResetType.FWUpdateReset, IPADUtility.FWResetType.FWUpdateNoReset }.Select(option => utility.UpdateIPAD((byte)option, file)).ToArray()));
                 // the upload ends by closing the device
                 Assert.True(SpinUntil(() => Field<IPADUtility>(dialog, "mIPADUtil") == null));
                 ProgressBar progress = Field<ProgressBar>(dialog, "prgbarUpdateFW");
@@ -73,6 +74,39 @@ namespace Tests
             finally
             {
                 fixture.OnWindow(() => { dialog.closeDevice(); dialog.Close(); return 0; });
+            }
+        }
+
+        [Fact]
+        public void UploadToAClosedDeviceSendsNothingAfterTheFailedPacket()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "firmware.ie2");
+            File.WriteAllBytes(file, Image(600, 2));
+            // the link closed under the utility, or the utility let go of the device
+            foreach (bool released in new[] { false, true })
+            {
+                Utility dialog = fixture.OnWindow(() =>
+                {
+                    Utility form = new Utility(fixture.Demo, false, true, "IP://127.0.0.1");
+                    form.Show();
+                    return form;
+                });
+                try
+                {
+                    IPADUtility utility = Field<IPADUtility>(dialog, "mIPADUtil");
+                    if (released)
+                        utility.Close();
+                    else
+                        Field<IPAD>(utility, "mIPAD").closeDevice();
+                    Assert.Equal(0, fixture.OnWindow(() => utility.UpdateIPAD((byte)IPADUtility.FWResetType.FWUpdateReset, file)));
+                    Assert.True(SpinUntil(() => Field<IPADUtility>(dialog, "mIPADUtil") == null));
+                    ProgressBar progress = Field<ProgressBar>(dialog, "prgbarUpdateFW");
+                    Assert.True(fixture.OnWindow(() => progress.Value) <= 60);
+                }
+                finally
+                {
+                    fixture.OnWindow(() => { dialog.closeDevice(); dialog.Close(); return 0; });
+                }
             }
         }
 

@@ -194,8 +194,8 @@ namespace MTPPSCRACS_Demo
             byte language = (byte)6;
             int toneEnabled = TONE;
             int option = OPTION;
-            // PIN entry is only attempted after the reader accepts the PAN. If setPAN fails, Busy
-            // is not cleared in this method.
+            // PIN entry is only attempted after the setPAN call succeeds; if it fails, Busy is
+            // cleared here.
             retCode = m_IPAD.setPAN(PAN);
 
             printMessage(string.Format("{0} -> {1} -> setPAN: retCode={2}\r\n", MethodInfo.GetCurrentMethod().Name, FUNCTION_NAME, retCode));
@@ -217,6 +217,10 @@ namespace MTPPSCRACS_Demo
                 if ((retCode != 0) || (opStatus != 0)) {
                     TEST_MTPPSCRA.Busy = false;
                 }
+            }
+            else
+            {
+                TEST_MTPPSCRA.Busy = false;
             }
             printMessage(string.Format("{0} -> {1} -> requestPin: retCode={2}\r\n", MethodInfo.GetCurrentMethod().Name, FUNCTION_NAME, retCode));
         }
@@ -498,8 +502,8 @@ namespace MTPPSCRACS_Demo
             public ApplicationTagCfg[] ApplicationTagCfgs;
 
             /// <summary>
-            /// Returns null on any read or parse error instead of throwing, so a malformed file
-            /// results in no tag updates.
+            /// A read or parse error is rethrown with one prefix, so a malformed file is reported
+            /// and results in no tag updates.
             /// </summary>
             public static TAGconfig FromReader(TextReader t)
             {
@@ -508,10 +512,10 @@ namespace MTPPSCRACS_Demo
                     XmlSerializer _xmlSerializer = new XmlSerializer(typeof(TAGconfig));
                     return (TAGconfig)_xmlSerializer.Deserialize(t);
                 }
-                catch (Exception)
+                catch (Exception x)
                 {
+                    throw new Exception("Error while reading XML file\n" + x.Message);
                 }
-                return null;
             }
 
         };
@@ -778,8 +782,8 @@ namespace MTPPSCRACS_Demo
         }
         #endregion
         /// <summary>
-        /// Prints "Update completed!" whenever no exception escapes, including when the file failed
-        /// to parse and nothing was sent.
+        /// Prints "Update completed!" whenever no exception escapes; a file that failed to parse is
+        /// reported by the catch, and nothing is sent.
         /// </summary>
         public override void execute()
         {

@@ -73,11 +73,11 @@ namespace MTPPSCRACS_Demo
         private byte[] GetBitmapBytes(string filename)
         {
             // Every failure is rethrown with one prefix, so execute's message box shows where the
-            // conversion failed.
+            // conversion failed; the bitmap and its stream are disposed either way.
             try
             {
-                MemoryStream ms = new MemoryStream();
-                Bitmap bmap = new Bitmap(filename);
+                using MemoryStream ms = new MemoryStream();
+                using Bitmap bmap = new Bitmap(filename);
                 bmap.Save(ms, ImageFormat.Bmp);
 
                 // The 1bpp, 16bpp RGB565, 24bpp and 32bpp RGB pixel formats pass this check. Any

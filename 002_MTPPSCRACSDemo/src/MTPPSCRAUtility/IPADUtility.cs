@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Text;
 using TelsaLio.MTPPSCRA;
 using System.Windows.Forms;
@@ -33,7 +34,7 @@ namespace MTPPSCRAUtility
         #region Declaration
         private IPAD mIPAD;
         private CONNECTION_TYPE mConnType = new CONNECTION_TYPE();
-        private Dictionary<byte, byte[]> mDeviceAck = new Dictionary<byte, byte[]>();
+        private ConcurrentDictionary<byte, byte[]> mDeviceAck = new ConcurrentDictionary<byte, byte[]>();
         private Utility m_ui;
         /// <summary>
         /// Static, so the busy flag is shared by every instance, not per device.
@@ -153,8 +154,9 @@ namespace MTPPSCRAUtility
         }
 
         /// <summary>
-        /// Sends data as hex and waits up to timeout ms for an ack keyed by data[0]. Returns 1 on
-        /// timeout, otherwise the send result; all stored acks are cleared either way.
+        /// Sends data as hex and, when the send succeeded, waits up to timeout ms for an ack keyed by
+        /// data[0]. Returns 1 on timeout, otherwise the send result; all stored acks are cleared
+        /// either way.
         /// </summary>
         private int sendSpecialCommand(byte[] data, int timeout)
         {
@@ -164,7 +166,7 @@ namespace MTPPSCRAUtility
             DateTime t2 = t1.AddMilliseconds(timeout);
             long startTime = t2.Ticks;
             nRtn = mIPAD.sendSpecialCommand(ToHexString(data));
-            while (!mDeviceAck.ContainsKey(data[0]))
+            while (nRtn == 0 && !mDeviceAck.ContainsKey(data[0]))
             {
                 lock (this)
                 {
@@ -200,7 +202,7 @@ namespace MTPPSCRAUtility
             if(option == (byte) FWResetType.FWUpdateNoReset)
             {
                 ipadUtil.m_ui.onFirmwareUpdateCompleted("Reset Device");
-                ipadUtil.mIPAD.deviceReset();
+                ipadUtil.mIPAD?.deviceReset();
             }
             Thread.Sleep(100);
             ipadUtil.m_ui.closeDevice();
@@ -208,12 +210,13 @@ namespace MTPPSCRAUtility
 
         int sendIPADFW(byte cmd, byte option, string filename)
         {
-            // Set before any work so UpdateIPAD refuses a second upload while this one runs.
+            // UpdateIPAD has set it already, before starting this thread, so a second upload is
+            // refused while this one runs.
             isThreadRun = true;
             int res = 0;
             try
             {
-                mIPAD.endSession(0);
+                mIPAD?.endSession(0);
                 byte[] allData = new byte[0];
                 allData = File.ReadAllBytes(filename);
                 if (allData.Length > 0)
@@ -251,23 +254,24 @@ namespace MTPPSCRAUtility
                                 // earlier chunks stay in the 64-byte buffer.
                                 read = ms.Read(startData, 4, 60);
                                 startData[3] = (byte)read;
-                                if (read > 0)
+                                if (read > 0 && res == 0)
                                     res = sendSpecialCommand(startData, 30000);
                                 // Advances progress by 60 even for a short or empty last chunk.
                                 m_ui.updateFWProgress(60);
-                            } while (read == 60);
+                            } while (read == 60 && res == 0);
                         }
 
-                        // Options 0 and 1 send one commit packet. ResetOnly first sends a no-reset
-                        // commit, then the reset.
-                        if ((option >= (byte) FWResetType.FWUpdateReset) && (option <= (byte) FWResetType.FWUpdateNoReset))
+                        // A packet that failed ends the upload, and no commit follows. Options 0 and
+                        // 1 send one commit packet. ResetOnly first sends a no-reset commit, then the
+                        // reset.
+                        if (res == 0 && (option >= (byte) FWResetType.FWUpdateReset) && (option <= (byte) FWResetType.FWUpdateNoReset))
                         {
                             byte[] updateData = new byte[9];
                             updateData[0] = cmd;
                             updateData[1] = option;
                             res = sendSpecialCommand(updateData, 30000);
                         }
-                        if (option == (byte) FWResetType.ResetOnly)
+                        if (res == 0 && option == (byte) FWResetType.ResetOnly)
                         {
                             byte[] updateData1 = new byte[9];
                             updateData1[0] = cmd;
@@ -307,7 +311,7 @@ namespace MTPPSCRAUtility
             ipadUtil.updateIPADFW(cmd, option, filename);
             ipadUtil.m_ui.updateDeviceFWUploadUI(false);
             ipadUtil.m_ui.onFirmwareUpdateCompleted("Reset Device");
-            ipadUtil.mIPAD.deviceReset();
+            ipadUtil.mIPAD?.deviceReset();
             Thread.Sleep(100);
             ipadUtil.m_ui.closeDevice();
         }
@@ -345,6 +349,8 @@ namespace MTPPSCRAUtility
             int retVal = 0;
             if (!isThreadRun)
             {
+                // Set before the thread starts, so a second call at once is refused too.
+                isThreadRun = true;
                 // Create a thread
                 mThread = new Thread(() => sendIPADFW(this, (byte)INST.ID.UPDATEFW, option, filename));
                 mThread.Start();
@@ -368,7 +374,7 @@ namespace MTPPSCRAUtility
             {
                 if (!mDeviceAck.ContainsKey(data[2]))
                 {
-                    mDeviceAck.Add(data[2], data);
+                    mDeviceAck.TryAdd(data[2], data);
                 }
                 Monitor.PulseAll(this);
             }

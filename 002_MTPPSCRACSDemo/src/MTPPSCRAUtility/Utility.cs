@@ -646,6 +646,7 @@ namespace MTPPSCRAUtility
 			lblTimeStartValue.Text = DateTime.Now.ToString("h:mm:ss tt");
 			lblTimeEndValue.Text = DateTime.Now.ToString("h:mm:ss tt");
 			
+			timer.Elapsed -= new System.Timers.ElapsedEventHandler(this.timer_Tick);
 			timer.Elapsed += new System.Timers.ElapsedEventHandler(this.timer_Tick);
 			timer.Interval = 1000;
 			timer.Enabled = true;
