@@ -75,10 +75,9 @@ namespace FENLAFEN.Win32
 			CharacteristicValueChangedEvent = 0
 		};
 		/// <summary>
-		/// The callback is declared cdecl, while the registration call on line 225 is declared
-		/// stdcall.
+		/// The callback is stdcall, as the registration call is.
 		/// </summary>
-		[UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
+		[UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.StdCall)]
 		internal delegate void BthLeGattEventCallback(BthLeGattEventType nEventType, IntPtr lpEventOutParameter, IntPtr lpContext);
 
 		[DllImport("bluetoothapis.dll", SetLastError = true)]

@@ -98,6 +98,7 @@ namespace FENLAFEN.WindowsHID
             IntPtr pPreparsed;
             HidCaps oCaps = new HidCaps();
             int nRetriesLeft;
+            bool ready = false;
 
             // The handle is opened overlapped with no sharing, which the async FileStream below
             // requires. A second open of the same device fails while this one is held.
@@ -149,6 +150,7 @@ namespace FENLAFEN.WindowsHID
 								// not 0x86 and byte 2 is 0x02.
 								if (result && bufferToRead[1] != 0x86 && bufferToRead[2] == 0x02)
 								{
+									ready = true;
 									nRetriesLeft = 0;
 								}
 								else
@@ -164,23 +166,27 @@ namespace FENLAFEN.WindowsHID
 							}
 						}
 
-						// The device is marked connected even when all 60 tries fail, so the
-						// return value does not show whether the ready reply arrived.
-						SetConnected(true);
+						// The device is marked connected only when the ready reply arrived and the
+						// reader thread still runs; otherwise it is closed and Open returns false.
+						if (ready && m_tryConnect)
+							SetConnected(true);
+						else
+							Close();
                     }
                     finally
                     {
                         if (pPreparsed != IntPtr.Zero)
                         {
-                            HidD_FreePreparsedData(ref pPreparsed);
+                            HidD_FreePreparsedData(pPreparsed);
                             pPreparsed = IntPtr.Zero;
                         }
                     }
                 }
                 else
                 {
-                    // A valid handle stays open on this path. m_hHandle is not reset before the
-                    // throw.
+                    // The handle is closed and m_hHandle reset before the throw.
+                    CloseHandle(m_hHandle);
+                    m_hHandle = IntPtr.Zero;
                     throw JalleTro.JalleTroException.GenerateWithWinError("GetPreparsedData failed");
                 }
             }
@@ -598,7 +604,9 @@ namespace FENLAFEN.WindowsHID
 
 						// Try to get device name
 
-						IntPtr handle = CreateFile(strDevicePath, (uint)(eGeneric.Read | eGeneric.Write), 0, IntPtr.Zero, (uint) eCreationDisposition.OpenExisting, (uint) eFileAttributes.Overlapped, IntPtr.Zero);
+						// Opened for queries only (no access) and shared for read and write, so a device held open
+						// elsewhere still gives its strings.
+						IntPtr handle = CreateFile(strDevicePath, 0, 3, IntPtr.Zero, (uint) eCreationDisposition.OpenExisting, (uint) eFileAttributes.Overlapped, IntPtr.Zero);
 						StringBuilder deviceDescriptionStringBuilder = new StringBuilder(128);
 						if (HidD_GetProductString(handle, deviceDescriptionStringBuilder, 128))
 						{
@@ -611,7 +619,7 @@ namespace FENLAFEN.WindowsHID
 
 						if (HidD_GetSerialNumberString(handle, deviceDescriptionStringBuilder, 128))
 						{
-							hidDeviceInformation.FriendlyName = deviceDescriptionStringBuilder.ToString();
+							hidDeviceInformation.SerialNumber = deviceDescriptionStringBuilder.ToString();
 						}
 
 						// Get UID
@@ -660,6 +668,7 @@ namespace FENLAFEN.WindowsHID
 		internal string DevicePath { get; set; }
 		internal string FriendlyName { get; set; }
 		internal string HardwareId { get; set; }
+		internal string SerialNumber { get; set; }
 		internal string InstanceId { get; set; }
 		internal string ParentInstanceId { get; set; }
 		internal UInt16 ProductId { get; set; }
