@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using FENLAFEN;
 using TelsaLio.MTPPSCRA;
@@ -67,13 +69,22 @@ namespace Tests
         [Fact]
         public void TcpSetAddressTakesHostAndPortAndAFailedConnectDetaches()
         {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
             MTPPNETServicePCL service = Joined(new MTPPNETServicePCL());
-            service.setAddress("IP://127.0.0.2:1234/path");
-            Assert.Equal("127.0.0.2", typeof(MTPPNETServicePCL).GetField("ip_address", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(service));
-            Assert.Equal("1234", typeof(MTPPNETServicePCL).GetField("port_number", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(service));
-            // nothing listens on 127.0.0.2
+            service.setAddress("IP://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/path");
+            service.connect();
+            Assert.True(ReaderFixture.Eventually(listener.Pending));
+            service.disconnect();
+            Assert.True(ReaderFixture.Eventually(() => states.Contains(MTServiceState.STATE_DISCONNECTED)));
+
+            // nothing listens there any more; disconnect after the failed connect still ends it
+            listener.Stop();
+            while (states.TryDequeue(out MTServiceState _)) { }
             service.connect();
             Assert.True(ReaderFixture.Eventually(() => states.Contains(MTServiceState.STATE_DETACHED)));
+            service.disconnect();
+            Assert.Equal(MTServiceState.STATE_DETACHED, states.Last());
         }
 
         [Fact]
@@ -100,6 +111,11 @@ namespace Tests
 
             MTPPHIDServicePCL service = Joined(new MTPPHIDServicePCL());
             service.setAddress("USB://PIN Pad");
+            service.connect();
+            SerialComesBack(service);
+            // disconnected and connected again, the same service still hands on input reports
+            service.disconnect();
+            Assert.Equal(MTServiceState.STATE_DETACHED, states.Last());
             service.connect();
             SerialComesBack(service);
 

@@ -145,10 +145,9 @@ namespace FENLAFEN
             {
                 if (hidDevice != null)
                 {
-                    // Reopening releases any previously opened device first, so only one handle is
-                    // held at a time.
-                    hidDevice.Dispose();
-                    hidDevice = null;
+                    // Reopening releases any previously opened device and its watcher first, so only
+                    // one handle is held at a time.
+                    Close();
                 }
 
                 hidDevice = await HidDevice.FromIdAsync(deviceInfo.DevicePath, Windows.Storage.FileAccessMode.ReadWrite);
@@ -190,6 +189,8 @@ namespace FENLAFEN
         {
             try
             {
+                // Releases a device and watcher still held from an earlier Open.
+                Close();
                 hidDevice = await HidDevice.FromIdAsync(devicePath, Windows.Storage.FileAccessMode.ReadWrite);
 
                 if (hidDevice != null)

@@ -30,8 +30,8 @@ namespace FENLAFEN
 
         public MTPPHIDServicePCL() : base()
         {
-            // Wired once here; disconnect nulls m_hidDevice and connect creates a new one without
-            // re-attaching these handlers.
+            // Wired here, and again by connect on the new device it creates after disconnect has
+            // nulled m_hidDevice.
             m_hidDevice.OnInputReported += OnInputReportReceived;
             m_hidDevice.OnDeviceRemoved += (o, e) =>
             {
@@ -248,7 +248,11 @@ namespace FENLAFEN
             lock (lockOjbect)
             {
                 if (m_hidDevice == null)
+                {
                     m_hidDevice = new MTHIDPCL();
+                    m_hidDevice.OnInputReported += OnInputReportReceived;
+                    m_hidDevice.OnDeviceRemoved += (o, e) => OnStateChanged(false);
+                }
             }
 
 

@@ -85,7 +85,7 @@ namespace FENLAFEN
         {
             m_state = MTServiceState.STATE_DETACHED;
             setState(MTServiceState.STATE_CONNECTING);
-            Task<bool> t = tcpDevice.Open(ip_address);
+            Task<bool> t = tcpDevice.Open(ip_address, int.Parse(port_number));
             t.ContinueWith(t1 =>
             {
                 if (t.IsCompleted && t.Result)

@@ -18,15 +18,15 @@ namespace FENLAFEN
 		TcpClient socket;
 		Task readingTask;
 
-		public async Task<bool> Open(string address)
+		public async Task<bool> Open(string address, int port = 26)
 		{
 			try
 			{
 				socket = new TcpClient();
 				string addr = address;
-				// The port is fixed at 26; only the host comes from the caller. Any connect
-				// failure is swallowed and reported as false.
-				await socket.ConnectAsync(addr, 26);
+				// The port is 26 unless the caller gives another. Any connect failure is
+				// swallowed and reported as false, and the unconnected client is closed.
+				await socket.ConnectAsync(addr, port);
 				// The reader starts only after ConnectAsync succeeds, so it never reads from an
 				// unconnected socket.
 				readingTask = new Task(ReadingTaskAction);
@@ -35,6 +35,8 @@ namespace FENLAFEN
 			}
 			catch (Exception)
 			{
+				socket.Close();
+				socket = null;
 			}
 			return false;
 		}
@@ -44,8 +46,9 @@ namespace FENLAFEN
 			if (socket != null)
 			{
 				// Flush and the short pause run before Close so bytes already handed to the stream
-				// are not dropped by the close.
-				socket.GetStream().Flush();
+				// are not dropped by the close; a client that never connected has no stream.
+				if (socket.Connected)
+					socket.GetStream().Flush();
 				System.Threading.Thread.Sleep(100);
 				socket.Close();
 				socket = null;
