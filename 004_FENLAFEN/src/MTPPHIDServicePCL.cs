@@ -11,7 +11,7 @@ namespace FENLAFEN
 {
     /// <summary>
     /// HID transport. Incoming input reports and device removal are forwarded from the MTHIDPCL
-    /// instance wired up in the constructor.
+    /// instance wired up in the constructor, and again by connect after a disconnect.
     /// </summary>
     public class MTPPHIDServicePCL : MTPPBaseService
     {

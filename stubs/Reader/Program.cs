@@ -1,5 +1,5 @@
 // Stand-in for the PIN pad / card reader: plays the device on 127.0.0.1 for both links at once,
-// more than one client at a time. The TCP link is port 26 (MTTCPPCL's fixed port) with SLIP frames
+// more than one client at a time. The TCP link is port 26 (MTTCPPCL's default port) with SLIP frames
 // whose first byte is the type of MTPPNETServicePCL's SliperBytes; the HID link is the loopback
 // link of the Windows Runtime stand-in (stubs/WindowsRuntime), on READER_HID_PORT (default 2600).
 using System;
