@@ -3,9 +3,9 @@
 # what the README names:
 #   ./build.sh                 build everything
 #   ./build.sh test            build, then run all tests under Mono and Xvfb
-#   ./build.sh example ARGS    run the 001 DecryptService example
+#   ./build.sh example ARGS    run the DecryptService example
 #   ./build.sh reader [ARGS]   run the reader stand-in (stubs/Reader)
-#   ./build.sh demo            run the demo window (002)
+#   ./build.sh demo            run the demo window (MTPPSCRACS_Demo)
 set -euo pipefail
 cd "$(dirname "$0")"
 export LD_LIBRARY_PATH="$PWD/build/native${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"

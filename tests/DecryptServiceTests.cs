@@ -9,7 +9,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The 001 jobs, checked against the ANSI X9.24-1 test vectors (BDK 0123456789ABCDEFFEDCBA9876543210)
+    /// The DecryptService jobs, checked against the ANSI X9.24-1 test vectors (BDK 0123456789ABCDEFFEDCBA9876543210)
     /// and against data encrypted here with .NET's own DES and TripleDES.
     /// </summary>
     public class DecryptServiceTests
