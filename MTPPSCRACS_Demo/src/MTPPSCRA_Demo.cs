@@ -161,9 +161,9 @@ namespace MTPPSCRACS_Demo
             base.executeDelay(false, timeOut);
         }
     }  
-    class TRequestDeivceStatus : TEST_MTPPSCRA
+    class TRequestDeviceStatus : TEST_MTPPSCRA
     {
-        public TRequestDeivceStatus():base("requestDeviceStatus")
+        public TRequestDeviceStatus():base("requestDeviceStatus")
         { }
 
         public override void execute()

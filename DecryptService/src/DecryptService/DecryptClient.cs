@@ -36,26 +36,26 @@ namespace DecryptService {
             // convert the hex BDK to a byte array
             byte[] BDK = HexStringToByteArray(bdk);
             // convert the hex KSN of the request to a byte array
-            byte[] hexKSN = HexStringToByteArray(request.KSN);
+            byte[] KSN = HexStringToByteArray(request.KSN);
 
-            byte[] DEK = new byte[8];
-            byte[] MEK = new byte[8];
+            byte[] keyLeft = new byte[8];
+            byte[] keyRight = new byte[8];
             string errMsg = "";
 
             // DUKPT derives unique key for every transaction using the encrypted data's received KSN
 
             if (request.KeyType == KeyVariantEnum.Data) {
                 ZaldaFen.DUKPT_DeriveCurrentDataRequesteKey(
-                  hexKSN, BDK, DEK, MEK, ref errMsg);
+                  KSN, BDK, keyLeft, keyRight, ref errMsg);
             } else if (request.KeyType == KeyVariantEnum.Pin) {
                 ZaldaFen.DUKPT_DeriveCurrentPINeKey(
-                  hexKSN, BDK, DEK, MEK, ref errMsg);
+                  KSN, BDK, keyLeft, keyRight, ref errMsg);
             }
 
             // form the 16-byte triple DES key from both key halves
             byte[] threeDesKey = new byte[16];
-            Array.Copy(DEK, threeDesKey, 8);
-            Array.Copy(MEK, 0, threeDesKey, 8, 8);
+            Array.Copy(keyLeft, threeDesKey, 8);
+            Array.Copy(keyRight, 0, threeDesKey, 8, 8);
 
             byte[] iv = new byte[8];
             int decLen;
@@ -63,13 +63,13 @@ namespace DecryptService {
                 // pad the input string with 0's until a 16-char multiple 
                 // to prepare it for the 3DES operation
                 decLen = (request.EncryptedData.Length + 15) / 16 * 16;
-                byte[] inputHex = HexStringToByteArray(request.EncryptedData.PadRight(decLen, '0'));
+                byte[] inputData = HexStringToByteArray(request.EncryptedData.PadRight(decLen, '0'));
 
-                byte[] outputHex = new byte[inputHex.Length];
-                ZaldaFen.TripleDecryptDataCBC(threeDesKey, iv, inputHex, inputHex.Length, outputHex, ref decLen);
+                byte[] outputData = new byte[inputData.Length];
+                ZaldaFen.TripleDecryptDataCBC(threeDesKey, iv, inputData, inputData.Length, outputData, ref decLen);
 
                 DecryptResponse response = new DecryptResponse();
-                response.DecryptedData = ByteArrayToHexString(outputHex);
+                response.DecryptedData = ByteArrayToHexString(outputData);
 
                 return response;
             } catch (Exception ex) {
@@ -81,39 +81,36 @@ namespace DecryptService {
             // convert the hex BDK to a byte array
             byte[] BDK = HexStringToByteArray(bdk);
             // convert the hex KSN of the request to a byte array
-            byte[] hexKSN = HexStringToByteArray(request.KSN);
+            byte[] KSN = HexStringToByteArray(request.KSN);
 
-            byte[] DEK = new byte[8];
-            byte[] MEK = new byte[8];
+            byte[] keyLeft = new byte[8];
+            byte[] keyRight = new byte[8];
             string errMsg = "";
 
             if (request.KeyDerivationType == KeyDerivationEnum.DUKPT) {
-                ZaldaFen.DUKPT_DeriveCurrentMACReqKey(hexKSN, BDK, DEK, MEK, ref errMsg);
+                ZaldaFen.DUKPT_DeriveCurrentMACReqKey(KSN, BDK, keyLeft, keyRight, ref errMsg);
             } else if (request.KeyDerivationType == KeyDerivationEnum.IKS) {
-                // step 1
-                byte[] test = {
+                byte[] macRequestVariant = {
                                   0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0xFF, 0x00,
                                   0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0xFF, 0x00
                               };
 
-                // step 2
-                byte[] test2 = new byte[16];
+                byte[] fixedKey = new byte[16];
                 for (int i = 0; i < 16; i++)
-                    test2[i] = (byte)(BDK[i] ^ test[i]);
+                    fixedKey[i] = (byte)(BDK[i] ^ macRequestVariant[i]);
 
-                // step 3
-                Array.Copy(test2, 0, DEK, 0, 8);
-                Array.Copy(test2, 8, MEK, 0, 8);
+                Array.Copy(fixedKey, 0, keyLeft, 0, 8);
+                Array.Copy(fixedKey, 8, keyRight, 0, 8);
             }
 
             byte[] iv = new byte[8];
 
             int macLen = (request.DataToMAC.Length + 15) / 16 * 16;
             byte[] inputPlainData = HexStringToByteArray(request.DataToMAC.PadRight(macLen, '0'));
-            byte[] intermediateOutputHex = new byte[inputPlainData.Length];
+            byte[] paddedMessage = new byte[inputPlainData.Length];
             byte[] outputMac = new byte[8];
 
-            ZaldaFen.CalculateCBC_MAC(DEK, MEK, iv, inputPlainData, intermediateOutputHex, outputMac);
+            ZaldaFen.CalculateCBC_MAC(keyLeft, keyRight, iv, inputPlainData, paddedMessage, outputMac);
 
             GenerateMACResponse response = new GenerateMACResponse();
             response.MACedString = ByteArrayToHexString(outputMac);
@@ -125,19 +122,19 @@ namespace DecryptService {
             // convert the hex BDK to a byte array
             byte[] BDK = HexStringToByteArray(bdk);
             // convert the hex KSN of the encrypted card swipe to a byte array
-            byte[] hexKSN = HexStringToByteArray(request.EncryptedCardSwipe.KSN);
+            byte[] KSN = HexStringToByteArray(request.EncryptedCardSwipe.KSN);
 
-            byte[] DEK = new byte[8];
-            byte[] MEK = new byte[8];
+            byte[] keyLeft = new byte[8];
+            byte[] keyRight = new byte[8];
             string errMsg = "";
 
             // DUKPT derives unique key for every transaction using the encrypted data's received KSN
-            ZaldaFen.DUKPT_DeriveCurrentPINeKey(hexKSN, BDK, DEK, MEK, ref errMsg);
+            ZaldaFen.DUKPT_DeriveCurrentPINeKey(KSN, BDK, keyLeft, keyRight, ref errMsg);
 
             // form the 16-byte triple DES key from both key halves
             byte[] threeDesKey = new byte[16];
-            Array.Copy(DEK, threeDesKey, 8);
-            Array.Copy(MEK, 0, threeDesKey, 8, 8);
+            Array.Copy(keyLeft, threeDesKey, 8);
+            Array.Copy(keyRight, 0, threeDesKey, 8, 8);
 
             byte[] iv = new byte[8];
             int decLen = 0;
@@ -145,41 +142,41 @@ namespace DecryptService {
             // each of the four payloads (3 tracks & magneprint) is handled separately, so if one is not populated, we just go on
             try {
                 decLen = (request.EncryptedCardSwipe.Track1.Length + 15) / 16 * 16;
-                byte[] inputHex = HexStringToByteArray(request.EncryptedCardSwipe.Track1.PadRight(decLen, '0'));
+                byte[] inputData = HexStringToByteArray(request.EncryptedCardSwipe.Track1.PadRight(decLen, '0'));
 
-                byte[] outputHex = new byte[inputHex.Length];
-                ZaldaFen.TripleDecryptDataCBC(threeDesKey, iv, inputHex, inputHex.Length, outputHex, ref decLen);
-                Track1 = System.Text.Encoding.ASCII.GetString(outputHex);
+                byte[] outputData = new byte[inputData.Length];
+                ZaldaFen.TripleDecryptDataCBC(threeDesKey, iv, inputData, inputData.Length, outputData, ref decLen);
+                Track1 = System.Text.Encoding.ASCII.GetString(outputData);
             } catch (Exception ex) { }
 
             string Track2 = "";
             try {
                 decLen = (request.EncryptedCardSwipe.Track2.Length + 15) / 16 * 16;
-                byte[] inputHex = HexStringToByteArray(request.EncryptedCardSwipe.Track2.PadRight(decLen, '0'));
+                byte[] inputData = HexStringToByteArray(request.EncryptedCardSwipe.Track2.PadRight(decLen, '0'));
 
-                byte[] outputHex = new byte[inputHex.Length];
-                ZaldaFen.TripleDecryptDataCBC(threeDesKey, iv, inputHex, inputHex.Length, outputHex, ref decLen);
-                Track2 = System.Text.Encoding.ASCII.GetString(outputHex);
+                byte[] outputData = new byte[inputData.Length];
+                ZaldaFen.TripleDecryptDataCBC(threeDesKey, iv, inputData, inputData.Length, outputData, ref decLen);
+                Track2 = System.Text.Encoding.ASCII.GetString(outputData);
             } catch (Exception ex) { }
 
             string Track3 = "";
             try {
                 decLen = (request.EncryptedCardSwipe.Track3.Length + 15) / 16 * 16;
-                byte[] inputHex = HexStringToByteArray(request.EncryptedCardSwipe.Track3.PadRight(decLen, '0'));
+                byte[] inputData = HexStringToByteArray(request.EncryptedCardSwipe.Track3.PadRight(decLen, '0'));
 
-                byte[] outputHex = new byte[inputHex.Length];
-                ZaldaFen.TripleDecryptDataCBC(threeDesKey, iv, inputHex, inputHex.Length, outputHex, ref decLen);
-                Track3 = System.Text.Encoding.ASCII.GetString(outputHex);
+                byte[] outputData = new byte[inputData.Length];
+                ZaldaFen.TripleDecryptDataCBC(threeDesKey, iv, inputData, inputData.Length, outputData, ref decLen);
+                Track3 = System.Text.Encoding.ASCII.GetString(outputData);
             } catch (Exception ex) { }
 
             string MagnePrint = "";
             try {
                 decLen = (request.EncryptedCardSwipe.MagnePrint.Length + 15) / 16 * 16;
-                byte[] inputHex = HexStringToByteArray(request.EncryptedCardSwipe.MagnePrint.PadRight(decLen, '0'));
+                byte[] inputData = HexStringToByteArray(request.EncryptedCardSwipe.MagnePrint.PadRight(decLen, '0'));
 
-                byte[] outputHex = new byte[inputHex.Length];
-                ZaldaFen.TripleDecryptDataCBC(threeDesKey, iv, inputHex, inputHex.Length, outputHex, ref decLen);
-                MagnePrint = ByteArrayToHexString(outputHex);
+                byte[] outputData = new byte[inputData.Length];
+                ZaldaFen.TripleDecryptDataCBC(threeDesKey, iv, inputData, inputData.Length, outputData, ref decLen);
+                MagnePrint = ByteArrayToHexString(outputData);
             } catch (Exception ex) { }
 
             DecryptCardSwipeResponse response = new DecryptCardSwipeResponse {

@@ -437,18 +437,18 @@ namespace JalleTro
         public static int DeriveInitialKey(byte[] bdk, byte[] ksn_in, byte[] pIEK)
         {
             int ret = 0;
-            byte[] MSByte = new byte[8];
-            byte[] LSByte = new byte[8];
-            byte[] KSNAY = new byte[8];
-            byte[] KSNBY = new byte[8];
+            byte[] bdkLeft = new byte[8];
+            byte[] bdkRight = new byte[8];
+            byte[] initialKeyLeft = new byte[8];
+            byte[] initialKeyRight = new byte[8];
             // The 16-byte base key is split into two 8-byte halves; a shorter key throws here.
-            Buffer.BlockCopy(bdk, 0, MSByte, 0, 8);
-            Buffer.BlockCopy(bdk, 8, LSByte, 0, 8);
-            ret = DUKPT3D.DUKPT3D_DeriveIK2(MSByte, LSByte, ksn_in, KSNAY, KSNBY);
+            Buffer.BlockCopy(bdk, 0, bdkLeft, 0, 8);
+            Buffer.BlockCopy(bdk, 8, bdkRight, 0, 8);
+            ret = DUKPT3D.DUKPT3D_DeriveIK2(bdkLeft, bdkRight, ksn_in, initialKeyLeft, initialKeyRight);
             // The two derived 8-byte halves are joined into pIEK, which must hold at least 16
             // bytes.
-            Buffer.BlockCopy(KSNAY, 0, pIEK, 0, 8);
-            Buffer.BlockCopy(KSNBY, 0, pIEK, 8, 8);
+            Buffer.BlockCopy(initialKeyLeft, 0, pIEK, 0, 8);
+            Buffer.BlockCopy(initialKeyRight, 0, pIEK, 8, 8);
             return ret;
          }
 

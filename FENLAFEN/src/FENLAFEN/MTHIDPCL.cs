@@ -126,7 +126,7 @@ namespace FENLAFEN
         public event EventHandler<byte[]> OnInputReported;
         public event EventHandler OnDeviceRemoved;
 
-        private void watchRemoved(DeviceWatcher wcher, DeviceInformationUpdate update)
+        private void watchRemoved(DeviceWatcher sender, DeviceInformationUpdate update)
         {
             if(update.Id==DeviceId)
             {
@@ -161,12 +161,12 @@ namespace FENLAFEN
             { 
                 watcher = DeviceInformation.CreateWatcher();
 
-                watcher.Removed += (wcher, update) => { };
-                watcher.Added += (wcher, update) => { };
+                watcher.Removed += (sender, update) => { };
+                watcher.Added += (sender, update) => { };
                 // Removal is detected through Updated events whose Id equals the opened device
                 // path. Added and Removed get empty handlers so the watcher has every event
                 // subscribed before Start.
-                watcher.Updated += (wcher, update) => { watchRemoved(wcher, update); };
+                watcher.Updated += (sender, update) => { watchRemoved(sender, update); };
 
                 watcher.Start();
 
@@ -197,9 +197,9 @@ namespace FENLAFEN
                 {
                     watcher = DeviceInformation.CreateWatcher();
 
-                    watcher.Removed += (wcher, update) => { };
-                    watcher.Added += (wcher, update) => { };
-                    watcher.Updated += (wcher, update) => { watchRemoved(wcher, update); };
+                    watcher.Removed += (sender, update) => { };
+                    watcher.Added += (sender, update) => { };
+                    watcher.Updated += (sender, update) => { watchRemoved(sender, update); };
 
                     watcher.Start();
 

@@ -26,7 +26,7 @@ namespace FENLAFEN
 
         private PnpObjectWatcher m_connectionWatcher;
         MTHIDPCL m_hidDevice = new MTHIDPCL();
-        private object lockOjbect = new object();
+        private object lockObject = new object();
 
         public MTPPHIDServicePCL() : base()
         {
@@ -245,7 +245,7 @@ namespace FENLAFEN
 
             m_state = MTServiceState.STATE_DETACHED;
             // Recreates the device object after disconnect has set it to null.
-            lock (lockOjbect)
+            lock (lockObject)
             {
                 if (m_hidDevice == null)
                 {

@@ -41,7 +41,7 @@ namespace MTPPSCRAUtility
 		private System.Windows.Forms.GroupBox grp_DevConnection;
 		private System.Windows.Forms.RadioButton rb_tcpip;
 		private System.Windows.Forms.RadioButton rb_usb;
-		private System.Windows.Forms.GroupBox groupBox1;
+		private System.Windows.Forms.GroupBox grp_ConnectionString;
 		private System.Windows.Forms.Label lblTcpPort;
 		private System.Windows.Forms.TextBox txtTcpIpAddr;
 		private System.Windows.Forms.MaskedTextBox mskTcpPort;
@@ -49,9 +49,9 @@ namespace MTPPSCRAUtility
 		private System.Windows.Forms.TextBox txtDevStatus;
 		private System.Windows.Forms.ProgressBar prgbarUpdateFW;
 		private System.Windows.Forms.Label lblTimeEndValue;
-		private System.Windows.Forms.Label label3;
+		private System.Windows.Forms.Label lblTimeEnd;
 		private System.Windows.Forms.Label lblTimeStartValue;
-		private System.Windows.Forms.Label label1;
+		private System.Windows.Forms.Label lblTimeStart;
 		private System.Windows.Forms.RadioButton rbutUpdateNoRst;
 		private System.Windows.Forms.RadioButton rbutUpdateRst;
 
@@ -128,7 +128,7 @@ namespace MTPPSCRAUtility
 			this.grp_DevConnection = new System.Windows.Forms.GroupBox();
 			this.rb_tcpip = new System.Windows.Forms.RadioButton();
 			this.rb_usb = new System.Windows.Forms.RadioButton();
-			this.groupBox1 = new System.Windows.Forms.GroupBox();
+			this.grp_ConnectionString = new System.Windows.Forms.GroupBox();
 			this.lblTcpPort = new System.Windows.Forms.Label();
 			this.txtTcpIpAddr = new System.Windows.Forms.TextBox();
 			this.mskTcpPort = new System.Windows.Forms.MaskedTextBox();
@@ -136,13 +136,13 @@ namespace MTPPSCRAUtility
 			this.txtDevStatus = new System.Windows.Forms.TextBox();
 			this.prgbarUpdateFW = new System.Windows.Forms.ProgressBar();
 			this.lblTimeEndValue = new System.Windows.Forms.Label();
-			this.label3 = new System.Windows.Forms.Label();
+			this.lblTimeEnd = new System.Windows.Forms.Label();
 			this.lblTimeStartValue = new System.Windows.Forms.Label();
-			this.label1 = new System.Windows.Forms.Label();
+			this.lblTimeStart = new System.Windows.Forms.Label();
 			this.rbutUpdateNoRst = new System.Windows.Forms.RadioButton();
 			this.rbutUpdateRst = new System.Windows.Forms.RadioButton();
 			this.grp_DevConnection.SuspendLayout();
-			this.groupBox1.SuspendLayout();
+			this.grp_ConnectionString.SuspendLayout();
 			this.SuspendLayout();
 			// btnUpdate
 			this.btnUpdate.FlatStyle = System.Windows.Forms.FlatStyle.System;
@@ -266,19 +266,19 @@ namespace MTPPSCRAUtility
 			this.rb_usb.TabStop = true;
 			this.rb_usb.Text = "USB";
 			this.rb_usb.UseVisualStyleBackColor = true;
-			// groupBox1
-			this.groupBox1.BackColor = System.Drawing.SystemColors.Control;
-			this.groupBox1.Controls.Add(this.lblTcpPort);
-			this.groupBox1.Controls.Add(this.txtTcpIpAddr);
-			this.groupBox1.Controls.Add(this.mskTcpPort);
-			this.groupBox1.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, ((System.Drawing.FontStyle)((System.Drawing.FontStyle.Bold | System.Drawing.FontStyle.Underline))), System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-			this.groupBox1.ForeColor = System.Drawing.SystemColors.ControlText;
-			this.groupBox1.Location = new System.Drawing.Point(324, 122);
-			this.groupBox1.Name = "groupBox1";
-			this.groupBox1.Size = new System.Drawing.Size(359, 65);
-			this.groupBox1.TabIndex = 83;
-			this.groupBox1.TabStop = false;
-			this.groupBox1.Text = "Connection String";
+			// grp_ConnectionString
+			this.grp_ConnectionString.BackColor = System.Drawing.SystemColors.Control;
+			this.grp_ConnectionString.Controls.Add(this.lblTcpPort);
+			this.grp_ConnectionString.Controls.Add(this.txtTcpIpAddr);
+			this.grp_ConnectionString.Controls.Add(this.mskTcpPort);
+			this.grp_ConnectionString.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, ((System.Drawing.FontStyle)((System.Drawing.FontStyle.Bold | System.Drawing.FontStyle.Underline))), System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+			this.grp_ConnectionString.ForeColor = System.Drawing.SystemColors.ControlText;
+			this.grp_ConnectionString.Location = new System.Drawing.Point(324, 122);
+			this.grp_ConnectionString.Name = "grp_ConnectionString";
+			this.grp_ConnectionString.Size = new System.Drawing.Size(359, 65);
+			this.grp_ConnectionString.TabIndex = 83;
+			this.grp_ConnectionString.TabStop = false;
+			this.grp_ConnectionString.Text = "Connection String";
 			// lblTcpPort
 			this.lblTcpPort.AutoSize = true;
 			this.lblTcpPort.ImeMode = System.Windows.Forms.ImeMode.NoControl;
@@ -335,13 +335,13 @@ namespace MTPPSCRAUtility
 			this.lblTimeEndValue.Size = new System.Drawing.Size(53, 13);
 			this.lblTimeEndValue.TabIndex = 100;
 			this.lblTimeEndValue.Text = "12:00 AM";
-			// label3
-			this.label3.AutoSize = true;
-			this.label3.Location = new System.Drawing.Point(11, 284);
-			this.label3.Name = "label3";
-			this.label3.Size = new System.Drawing.Size(58, 13);
-			this.label3.TabIndex = 99;
-			this.label3.Text = "End Time :";
+			// lblTimeEnd
+			this.lblTimeEnd.AutoSize = true;
+			this.lblTimeEnd.Location = new System.Drawing.Point(11, 284);
+			this.lblTimeEnd.Name = "lblTimeEnd";
+			this.lblTimeEnd.Size = new System.Drawing.Size(58, 13);
+			this.lblTimeEnd.TabIndex = 99;
+			this.lblTimeEnd.Text = "End Time :";
 			// lblTimeStartValue
 			this.lblTimeStartValue.AutoSize = true;
 			this.lblTimeStartValue.Location = new System.Drawing.Point(78, 264);
@@ -349,13 +349,13 @@ namespace MTPPSCRAUtility
 			this.lblTimeStartValue.Size = new System.Drawing.Size(53, 13);
 			this.lblTimeStartValue.TabIndex = 98;
 			this.lblTimeStartValue.Text = "12:00 AM";
-			// label1
-			this.label1.AutoSize = true;
-			this.label1.Location = new System.Drawing.Point(11, 264);
-			this.label1.Name = "label1";
-			this.label1.Size = new System.Drawing.Size(61, 13);
-			this.label1.TabIndex = 97;
-			this.label1.Text = "Start Time :";
+			// lblTimeStart
+			this.lblTimeStart.AutoSize = true;
+			this.lblTimeStart.Location = new System.Drawing.Point(11, 264);
+			this.lblTimeStart.Name = "lblTimeStart";
+			this.lblTimeStart.Size = new System.Drawing.Size(61, 13);
+			this.lblTimeStart.TabIndex = 97;
+			this.lblTimeStart.Text = "Start Time :";
 			// rbutUpdateNoRst
 			this.rbutUpdateNoRst.AutoSize = true;
 			this.rbutUpdateNoRst.Checked = true;
@@ -379,16 +379,16 @@ namespace MTPPSCRAUtility
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 			this.ClientSize = new System.Drawing.Size(696, 334);
 			this.Controls.Add(this.lblTimeEndValue);
-			this.Controls.Add(this.label3);
+			this.Controls.Add(this.lblTimeEnd);
 			this.Controls.Add(this.lblTimeStartValue);
-			this.Controls.Add(this.label1);
+			this.Controls.Add(this.lblTimeStart);
 			this.Controls.Add(this.rbutUpdateNoRst);
 			this.Controls.Add(this.rbutUpdateRst);
 			this.Controls.Add(this.prgbarUpdateFW);
 			this.Controls.Add(this.btnBrowse);
 			this.Controls.Add(this.txtDevStatus);
 			this.Controls.Add(this.lblStatus);
-			this.Controls.Add(this.groupBox1);
+			this.Controls.Add(this.grp_ConnectionString);
 			this.Controls.Add(this.grp_DevConnection);
 			this.Controls.Add(this.lblFWFile);
 			this.Controls.Add(this.txtFWVersion);
@@ -407,8 +407,8 @@ namespace MTPPSCRAUtility
 			this.Load += new System.EventHandler(this.Utility_Load);
 			this.grp_DevConnection.ResumeLayout(false);
 			this.grp_DevConnection.PerformLayout();
-			this.groupBox1.ResumeLayout(false);
-			this.groupBox1.PerformLayout();
+			this.grp_ConnectionString.ResumeLayout(false);
+			this.grp_ConnectionString.PerformLayout();
 			this.ResumeLayout(false);
 			this.PerformLayout();
 		}

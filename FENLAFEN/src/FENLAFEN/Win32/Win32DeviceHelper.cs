@@ -52,17 +52,17 @@ namespace FENLAFEN.Win32
             UInt32 propType = 0;
             // The unmanaged buffer is freed at the end of the method. A failed call leaves sValue
             // as "".
-            IntPtr propertyBbuffer = Marshal.AllocHGlobal(2048);
+            IntPtr propertyBuffer = Marshal.AllocHGlobal(2048);
             UInt32 requireSize = 0;
 
             // read its property
-            bool bRet = Win32Device.SetupDiGetDevicePropertyW(hDevInfo, ref devInfoData, ref devKey, out propType, propertyBbuffer, 2048, out requireSize, 0);
+            bool bRet = Win32Device.SetupDiGetDevicePropertyW(hDevInfo, ref devInfoData, ref devKey, out propType, propertyBuffer, 2048, out requireSize, 0);
             if (bRet)
             {
                 if (requireSize > 0)
                 {
                     byte[] tmpPropBuffer = new byte[requireSize];
-                    Marshal.Copy(propertyBbuffer, tmpPropBuffer, 0, (int)requireSize);
+                    Marshal.Copy(propertyBuffer, tmpPropBuffer, 0, (int)requireSize);
                     // The value is UTF-16 with a terminating character, so that character's bytes
                     // are cut off. For example, "COM3" plus its terminator is 10 bytes, and 8 are
                     // decoded.
@@ -78,7 +78,7 @@ namespace FENLAFEN.Win32
                     sValue = "";
                 }
             }
-            Marshal.FreeHGlobal(propertyBbuffer);
+            Marshal.FreeHGlobal(propertyBuffer);
             return sValue;
         }
 
@@ -92,18 +92,18 @@ namespace FENLAFEN.Win32
         {
             UInt32 dwRet = 0;
             UInt32 propType = 0;
-            IntPtr propertyBbuffer = Marshal.AllocHGlobal(2048);
+            IntPtr propertyBuffer = Marshal.AllocHGlobal(2048);
             UInt32 requireSize = 0;
 
             // read its property
-            bool bRet = Win32Device.SetupDiGetDevicePropertyW(hDevInfo, ref devInfoData, ref devKey, out propType, propertyBbuffer, 2048, out requireSize, 0);
+            bool bRet = Win32Device.SetupDiGetDevicePropertyW(hDevInfo, ref devInfoData, ref devKey, out propType, propertyBuffer, 2048, out requireSize, 0);
             if (bRet)
             {
                 if (requireSize > 0)
                 {
                     // Only the first four bytes are read, whatever the property type; a failed
                     // call returns 0.
-                    dwRet = (UInt32)Marshal.ReadInt32(propertyBbuffer);
+                    dwRet = (UInt32)Marshal.ReadInt32(propertyBuffer);
                 }
             }
             else
@@ -115,7 +115,7 @@ namespace FENLAFEN.Win32
                     dwRet = 0;
                 }
             }
-            Marshal.FreeHGlobal(propertyBbuffer);
+            Marshal.FreeHGlobal(propertyBuffer);
             return dwRet;
         }
 
@@ -127,14 +127,14 @@ namespace FENLAFEN.Win32
         {
 
             string devicePath = null;
-            //Step 3 - Get the size of the interface detail struct
+            // Get the size of the interface detail struct
             uint detailSize = 0;
             // This first call passes no buffer and is expected to return false, filling detailSize
             // with the required size. A true result means no detail was obtained, so the path
             // stays null.
             if (!Win32Device.SetupDiGetDeviceInterfaceDetail(hInfoSet, ref oInterface, IntPtr.Zero, (uint)0, ref detailSize, IntPtr.Zero)) //Get the needed struct size
             {
-                //Step 4 - Get the specific device
+                // Get the specific device
                 Win32Device.DeviceInterfaceDetailData tData = new Win32Device.DeviceInterfaceDetailData();
 
                 // SetupAPI expects cbSize to be the size of the fixed header only, not the whole

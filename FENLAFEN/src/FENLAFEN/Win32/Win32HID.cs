@@ -10,7 +10,7 @@ namespace FENLAFEN.Win32
 	/// </summary>
 	internal class Win32HID : Win32Device
 	{
-		#region HID u
+		#region HID
 		/// <summary>
 		/// The explicit layout overlays On on the low byte of RawValue, so one element carries
 		/// either a button state or a value, as HidP_SetData expects.

@@ -269,7 +269,7 @@ namespace FENLAFEN.WindowsHID
 
 						readAsyncTask = m_fileStream.ReadAsync(m_arrInputReport, 0, m_inputReportLength, m_cancellationTokenSource.Token);
 
-						// Wait indefinitly for read to complete, cancellation request will exit the wait
+						// Wait indefinitely for read to complete, cancellation request will exit the wait
 
 						await readAsyncTask;
 
@@ -409,7 +409,7 @@ namespace FENLAFEN.WindowsHID
 				{
 					// Initialize feature report data and copy data
 
-					var buffer = BuildFeatureReporData(data);
+					var buffer = BuildFeatureReportData(data);
 
 					// Send the report
 
@@ -462,7 +462,7 @@ namespace FENLAFEN.WindowsHID
 			return result;
 		}
 
-		protected byte[] BuildFeatureReporData(byte[] data)
+		protected byte[] BuildFeatureReportData(byte[] data)
 		{
 			// First byte is for HID ID, then pad to feature report size
 
