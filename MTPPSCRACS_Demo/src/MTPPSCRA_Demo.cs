@@ -120,11 +120,9 @@ namespace MTPPSCRACS_Demo
             printMessage(string.Format("{0} -> {1} -> (sendBigBlockData): retCode={2}", MethodInfo.GetCurrentMethod().Name, FUNCTION_NAME, retCode));
             if(retCode == 0)
             {
-                int waitForTimeout = WAIT_TIME;
-                byte ackType = (byte)255;
-                byte responseType = (byte)5;
-                int toneEnabled = TONE;
-                retCode = m_IPAD.requestResponse(waitForTimeout, ackType, (int)responseType, toneEnabled);
+                byte ackType = 255;
+                byte responseType = 5;
+                retCode = m_IPAD.requestResponse(WAIT_TIME, ackType, responseType, TONE);
 
                 printMessage(string.Format("{0} -> {1} -> requestResponse: retCode = {2}\r\n", MethodInfo.GetCurrentMethod().Name, FUNCTION_NAME, retCode));
             }
@@ -188,12 +186,8 @@ namespace MTPPSCRACS_Demo
 
         public override void execute()
         {
-            int waitForTimeout = WAIT_TIME;
-            int messageID = MESSAGE_ID;
-            byte displayMessage = (byte)4;
-            byte language = (byte)6;
-            int toneEnabled = TONE;
-            int option = OPTION;
+            byte displayMessage = 4;
+            byte language = 6;
             // PIN entry is only attempted after the setPAN call succeeds; if it fails, Busy is
             // cleared here.
             retCode = m_IPAD.setPAN(PAN);
@@ -201,7 +195,7 @@ namespace MTPPSCRACS_Demo
             printMessage(string.Format("{0} -> {1} -> setPAN: retCode={2}\r\n", MethodInfo.GetCurrentMethod().Name, FUNCTION_NAME, retCode));
             if (retCode == 0)
             {
-                retCode = m_IPAD.requestPIN(waitForTimeout, messageID, (int)displayMessage, (int)language, toneEnabled, option, ",");
+                retCode = m_IPAD.requestPIN(WAIT_TIME, MESSAGE_ID, displayMessage, language, TONE, OPTION, ",");
                 // Status 139 with message ID 1 or 2 means an amount must be set before PIN entry,
                 // so the user is told to set it first.
                 if (retCode == 0 && m_IPAD.getStatusCode() == 139)
@@ -598,17 +592,14 @@ namespace MTPPSCRACS_Demo
             byte[] FinalMsg = null;
             try
             {
-                byte[] TempMsg = data;
-                byte[] PadBytes = new byte[8];
                 byte[] EncBytes = new byte[8];
-                for (int x = 0; x < PadBytes.Length; x++) PadBytes[x] = 0x00;
                 int RequiredBytes = 0;
-                if (TempMsg.Length > 0 && TempMsg.Length % 8 > 0)
+                if (data.Length > 0 && data.Length % 8 > 0)
                 {
-                    RequiredBytes = 8 - (TempMsg.Length % 8);
+                    RequiredBytes = 8 - (data.Length % 8);
                 }
-                byte[] WorkMsg = new byte[TempMsg.Length + RequiredBytes];
-                Buffer.BlockCopy(TempMsg, 0, WorkMsg, 0, TempMsg.Length);
+                byte[] WorkMsg = new byte[data.Length + RequiredBytes];
+                Buffer.BlockCopy(data, 0, WorkMsg, 0, data.Length);
                 FinalMsg = new byte[WorkMsg.Length + 4];
                 Buffer.BlockCopy(WorkMsg, 0, FinalMsg, 0, WorkMsg.Length);
                 Buffer.BlockCopy(EncBytes, 0, FinalMsg, WorkMsg.Length, 4);
@@ -646,27 +637,27 @@ namespace MTPPSCRACS_Demo
             len2 = (byte)((data.Length + 25) & 0xFF);
             sendNextBlock[0] = len1;
             sendNextBlock[1] = len2;
-            sendNextBlock[2] = (byte)0xF9;
-            sendNextBlock[3] = (byte)0x82;
+            sendNextBlock[2] = 0xF9;
+            sendNextBlock[3] = 0x82;
             sendNextBlock[4] = (byte)(((data.Length + 21) >> 8) & 0xFF);
             sendNextBlock[5] = (byte)((data.Length + 21) & 0xFF);
-            sendNextBlock[6] = (byte)0xDF;
-            sendNextBlock[7] = (byte)0xDF;
-            sendNextBlock[8] = (byte)0x55;
+            sendNextBlock[6] = 0xDF;
+            sendNextBlock[7] = 0xDF;
+            sendNextBlock[8] = 0x55;
             sendNextBlock[9] = 0x01;
             sendNextBlock[10] = 0x02;
-            sendNextBlock[11] = (byte)0xDF;
-            sendNextBlock[12] = (byte)0xDF;
-            sendNextBlock[13] = (byte)0x25;
+            sendNextBlock[11] = 0xDF;
+            sendNextBlock[12] = 0xDF;
+            sendNextBlock[13] = 0x25;
             sendNextBlock[14] = 0x08;
 
             Buffer.BlockCopy(sn, 0, sendNextBlock, 15, sn.Length);
 
-            sendNextBlock[23] = (byte)0xFA;
+            sendNextBlock[23] = 0xFA;
             // Convert.ToByte throws OverflowException when the data is over 255 bytes, so each tag
             // package must stay within that size.
             tempLen = System.Convert.ToByte(data.Length);
-            sendNextBlock[24] = (byte)0x82;
+            sendNextBlock[24] = 0x82;
             sendNextBlock[25] = (byte)((tempLen >> 8) & 0xFF);
             sendNextBlock[26] = (byte)((tempLen) & 0xFF);
             if (data != null)
@@ -685,7 +676,7 @@ namespace MTPPSCRACS_Demo
 
             EMV_DATA emvData = new EMV_DATA(1000);
             int op_status = 0;
-            int ret = m_IPAD.requestSetEMVTagsSync(tagType, 5, data, data.Length, (byte)database, (byte)1, null, ref emvData, ref op_status);
+            int ret = m_IPAD.requestSetEMVTagsSync(tagType, 5, data, data.Length, (byte)database, 1, null, ref emvData, ref op_status);
             if (ret == 0 && op_status == 0)
                 printMessage(display + " Tag:" + tag + " completed.");
             else

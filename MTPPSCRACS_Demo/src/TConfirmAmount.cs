@@ -13,10 +13,7 @@ namespace MTPPSCRACS_Demo
         public override void
         execute()
         {
-            int waitTime = WAIT_TIME;
-            int tone = TONE;
-
-            retCode = m_IPAD.confirmAmount(waitTime, tone);
+            retCode = m_IPAD.confirmAmount(WAIT_TIME, TONE);
             opStatus = m_IPAD.getStatusCode();
 
             // The log is written after the busy check, so it shows the status that decided the

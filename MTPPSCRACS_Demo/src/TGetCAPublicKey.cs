@@ -17,7 +17,7 @@ namespace MTPPSCRACS_Demo
             byte index = 0x0F;
             // Passing index 0x0F with no data is this test's way of requesting a key, and the
             // answer arrives in onGetCAPublicKey.
-            retCode = m_IPAD.setCAPublicKey((byte)index, null, 0);
+            retCode = m_IPAD.setCAPublicKey(index, null, 0);
             printMessage(String.Format("{0} -> {1}: retCode = {2}", MethodBase.GetCurrentMethod().Name, FUNCTION_NAME, retCode));
             opStatus = m_IPAD.getStatusCode();
 

@@ -12,10 +12,7 @@ namespace MTPPSCRACS_Demo
         public override void
         execute()
         {
-            // The preallocated array is discarded and replaced by the returned value.
-            byte[] reData = new byte[46]; 
-
-            reData = m_IPAD.requestChallengeAndSessionForInformation();
+            byte[] reData = m_IPAD.requestChallengeAndSessionForInformation();
             printMessage(string.Format("{0} -> {1} : data={2}\r\n", MethodBase.GetCurrentMethod().Name, FUNCTION_NAME, TelsaLio.utils.ByteArrayToHexString(reData)));
             // A null result is recorded as return code 7, and Busy is not touched.
             if (reData == null)

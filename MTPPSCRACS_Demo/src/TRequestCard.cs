@@ -14,14 +14,11 @@ namespace MTPPSCRACS_Demo
         execute()
         {
             printMessage(String.Format("{0} -> {1} : \r\n", MethodBase.GetCurrentMethod().Name, FUNCTION_NAME));
-            int waitTime = WAIT_TIME;
-            int tone = TONE;
-            int msgID = MESSAGE_ID;
             // Any earlier session is ended, using MESSAGE_ID, before the card request.
             m_IPAD.endSession(MESSAGE_ID);
 
             // The string "," is passed as the last argument.
-            retCode = m_IPAD.requestCard( waitTime, msgID, tone, ",");
+            retCode = m_IPAD.requestCard(WAIT_TIME, MESSAGE_ID, TONE, ",");
             opStatus = m_IPAD.getStatusCode();
 
             if ((retCode != 0) || (opStatus != 0))

@@ -15,10 +15,8 @@ namespace MTPPSCRACS_Demo
         {
             printMessage(String.Format("{0} -> {1} : \r\n", MethodBase.GetCurrentMethod().Name, FUNCTION_NAME));
 
-            int waitTime = WAIT_TIME;
-
             // OPTION is passed through to the manual entry request unchanged.
-            retCode = m_IPAD.requestManualCardData(waitTime, TONE, OPTION, ref opStatus);
+            retCode = m_IPAD.requestManualCardData(WAIT_TIME, TONE, OPTION, ref opStatus);
             if ((retCode != 0) || (opStatus != 0))
                 Busy = false;
         }//execute

@@ -11,11 +11,7 @@ namespace MTPPSCRACS_Demo
         public override void
         execute()
         {
-            int waitTime = WAIT_TIME;
-            int msgID = MESSAGE_ID;
-            int tone = TONE;
-
-            retCode = m_IPAD.requestSignature(waitTime, msgID, tone);
+            retCode = m_IPAD.requestSignature(WAIT_TIME, MESSAGE_ID, TONE);
             opStatus = m_IPAD.getStatusCode();
             if ((retCode != 0) || (opStatus != 0))
                 Busy = false;

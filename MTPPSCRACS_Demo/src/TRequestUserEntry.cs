@@ -11,11 +11,7 @@ namespace MTPPSCRACS_Demo
         public override void
         execute()
         {
-            int waitTime = WAIT_TIME;
-            int msgID = MESSAGE_ID;
-            int tone = TONE;
-
-            retCode = m_IPAD.requestUserDataEntry(waitTime, msgID, tone, ref opStatus);
+            retCode = m_IPAD.requestUserDataEntry(WAIT_TIME, MESSAGE_ID, TONE, ref opStatus);
             // The status written back by the call is overwritten by getStatusCode.
             opStatus = m_IPAD.getStatusCode();
             if ((retCode != 0) || (opStatus != 0))

@@ -14,16 +14,13 @@ namespace MTPPSCRACS_Demo
         execute()
         {
             byte[] custString = System.Text.Encoding.ASCII.GetBytes("Contoso - Welcome");
-            byte[] first, Second;
             byte[] display_Message ={ 0x01, 0x00, 0x10, 0x10, 0x10, 0x00 };//default
 
             // Byte 1 holds the text length plus 5. For this 17-character text it is 22.
             display_Message[1] = (byte)(custString.Length + 5);
-            first = display_Message;
-            Second = custString;
-            var final = new byte[first.Length + Second.Length];
-            Array.Copy(first, final, first.Length);
-            Array.Copy(Second, 0, final, first.Length, Second.Length);
+            var final = new byte[display_Message.Length + custString.Length];
+            Array.Copy(display_Message, final, display_Message.Length);
+            Array.Copy(custString, 0, final, display_Message.Length, custString.Length);
             // The message block must be sent before setDisplayMessage with id 255, which displays
             // it. Only the second call's result decides the early release.
             retCode = m_IPAD.sendBigBlockData(7, final, ref opStatus);

@@ -24,13 +24,11 @@ namespace MTPPSCRACS_Demo
             byte tagListSize = 0;
             byte[] tags = null;
             int status = 0;
-            EMV_DATA emvData = new EMV_DATA(2048);
-            // The first buffer is replaced at once, so the first call gets a default EMV_DATA.
-            emvData = new EMV_DATA();
+            EMV_DATA emvData = new EMV_DATA();
 
             // The first call passes accessory 0x00, size 0xFF and no data. It runs before the
             // three writes that follow.
-            retCode = m_IPAD.requestSetEMVTagsSync(0x00, 0xFF, null, 0, opt, (byte)0x00, null, ref emvData, ref status);
+            retCode = m_IPAD.requestSetEMVTagsSync(0x00, 0xFF, null, 0, opt, 0x00, null, ref emvData, ref status);
             printMessage(String.Format("{0} -> {1}: retCode = {2}, opStatus = {3} \r\n", MethodBase.GetCurrentMethod().Name, FUNCTION_NAME, retCode, status));
             opStatus = status;
 

@@ -99,7 +99,7 @@ namespace JalleTro
         {
             // A native result of zero means the MAC matched; any other code, including errors, is
             // reported as false.
-            return DUKPT3D.DUKPT3D_CMAC_Verify(key, key.Length, input, length, received_mac) == 0 ? true : false;
+            return DUKPT3D.DUKPT3D_CMAC_Verify(key, key.Length, input, length, received_mac) == 0;
         }
 
         /// <summary>
@@ -156,7 +156,7 @@ namespace JalleTro
             }
             catch
             {
-                ret = -1;
+                ret = CRYPTO_STATUS.ERR_EXCEPTION;
             }
             return ret;
         }
@@ -175,7 +175,7 @@ namespace JalleTro
             }
             catch
             {
-                return -1;
+                return CRYPTO_STATUS.ERR_EXCEPTION;
             }
         }
 
@@ -191,7 +191,7 @@ namespace JalleTro
             }
             catch
             {
-                return -1;
+                return CRYPTO_STATUS.ERR_EXCEPTION;
             }       
         }
 
@@ -207,7 +207,7 @@ namespace JalleTro
             }
             catch
             {
-                return -1;
+                return CRYPTO_STATUS.ERR_EXCEPTION;
             }
         }
 
@@ -230,7 +230,7 @@ namespace JalleTro
             }
             catch
             {
-                return -1;
+                return CRYPTO_STATUS.ERR_EXCEPTION;
             }
         }
 
@@ -249,7 +249,7 @@ namespace JalleTro
             }
             catch
             {
-                return -1;
+                return CRYPTO_STATUS.ERR_EXCEPTION;
             }
         }
 
@@ -266,7 +266,7 @@ namespace JalleTro
             }
             catch
             {
-                return -1;
+                return CRYPTO_STATUS.ERR_EXCEPTION;
             }
 
         }
@@ -284,7 +284,7 @@ namespace JalleTro
             }
             catch
             {
-                return -1;
+                return CRYPTO_STATUS.ERR_EXCEPTION;
             }
         }
 
@@ -298,12 +298,11 @@ namespace JalleTro
                     outputLen = outputData.Length;
                 }
 
-                int ret = DUKPT3D.DUKPT3D_DecipherData(key, key.Length, IV, 8, inputData, inputLen, outputData, ref outputLen, 1, 1);
-                return ret;
+                return DUKPT3D.DUKPT3D_DecipherData(key, key.Length, IV, 8, inputData, inputLen, outputData, ref outputLen, 1, 1);
             }
             catch
             {
-                return -1;
+                return CRYPTO_STATUS.ERR_EXCEPTION;
             }
         }
 
@@ -329,9 +328,9 @@ namespace JalleTro
             iPaddingBytes = 0;
             int iOutStringLen = 0;
 
-            // Empty input is rejected with code 2 before any padding or encryption.
+            // Empty input is rejected with ERR_INVALID_LEN before any padding or encryption.
             if (pubData2bMACed.Length == 0)
-                return 2;//ERR_WRONG_PARAMTERS ; 
+                return CRYPTO_STATUS.ERR_INVALID_LEN;
 
             // Pads with zeros up to the next multiple of 8, e.g. 13 bytes gets 3 padding bytes for
             // a 16-byte message; whole multiples get none.
@@ -493,7 +492,7 @@ namespace JalleTro
             }
             catch (Exception ex)
             {
-                return -1;
+                return CRYPTO_STATUS.ERR_EXCEPTION;
             }
             return 0;
         }
@@ -519,7 +518,7 @@ namespace JalleTro
                 // to check the return code.
                 ret = ZaldaFen.DUKPT_DeriveCurrentKey(JalleTro.DUKPT_KeyVariantType.MAC_REQUEST_OR_BOTHWAYS, pKSN, pBDK, pCurKeyLeft, pCurKeyRight, ref errstr);
             }
-            catch (Exception ex) { errstr = ex.Message; ret = -1;}
+            catch (Exception ex) { errstr = ex.Message; ret = CRYPTO_STATUS.ERR_EXCEPTION;}
             return ret;
         }
 
@@ -530,7 +529,7 @@ namespace JalleTro
             {
                 ret = ZaldaFen.DUKPT_DeriveCurrentKey(JalleTro.DUKPT_KeyVariantType.MAC_RESPONSE, pKSN, pBDK, pCurKeyLeft, pCurKeyRight, ref errstr);
             }
-            catch (Exception ex) { errstr = ex.Message; ret = -1; }
+            catch (Exception ex) { errstr = ex.Message; ret = CRYPTO_STATUS.ERR_EXCEPTION; }
             return ret;
         }
 
@@ -541,7 +540,7 @@ namespace JalleTro
             {
                 ret = ZaldaFen.DUKPT_DeriveCurrentKey(JalleTro.DUKPT_KeyVariantType.PIN_ENCRYPTION, pKSN, pBDK, pCurKeyLeft, pCurKeyRight, ref errstr);
             }
-            catch (Exception ex) { errstr = ex.Message; ret = -1; }
+            catch (Exception ex) { errstr = ex.Message; ret = CRYPTO_STATUS.ERR_EXCEPTION; }
             return ret;
         }
 
@@ -552,7 +551,7 @@ namespace JalleTro
             {
                 ret = ZaldaFen.DUKPT_DeriveCurrentKey(JalleTro.DUKPT_KeyVariantType.DATA_ENCRYPTION_REQUEST_OR_BOTHWAYS, pKSN, pBDK, pCurKeyLeft, pCurKeyRight, ref errstr);
             }
-            catch (Exception ex) { errstr = ex.Message; ret = -1; }
+            catch (Exception ex) { errstr = ex.Message; ret = CRYPTO_STATUS.ERR_EXCEPTION; }
             return ret;
         }
     }

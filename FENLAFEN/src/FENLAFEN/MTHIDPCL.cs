@@ -203,7 +203,7 @@ namespace FENLAFEN
 
                     watcher.Start();
 
-                    var setResult = await SetFeature(hidDevice, new byte[] { 0x01 });
+                    await SetFeature(hidDevice, new byte[] { 0x01 });
 
                     hidDevice.InputReportReceived += inputReceived;
 
@@ -246,7 +246,7 @@ namespace FENLAFEN
 
         public static async Task<byte[]> GetFeature(HidDevice hid, byte reportId)
         {
-            HidFeatureReport report = await hid.GetFeatureReportAsync((ushort)reportId);
+            HidFeatureReport report = await hid.GetFeatureReportAsync(reportId);
 
             DataReader reader = DataReader.FromBuffer(report.Data);
 
@@ -265,17 +265,13 @@ namespace FENLAFEN
             // The bytes are written from the start of the feature report buffer created for this
             // device.
             stream.Write(report, 0, report.Length);
-            uint err = await hid.SendFeatureReportAsync(output);
-
-            return err;
+            return await hid.SendFeatureReportAsync(output);
 
         }
 
         public static async Task<uint> SetFeature(HidDevice hid, string hex)
         {
-            var err = await SetFeature(hid, TelsaLio.utils.HexStringToByteArray(hex));
-
-            return err;
+            return await SetFeature(hid, TelsaLio.utils.HexStringToByteArray(hex));
         }
         
         private static Mutex lockMutex = new Mutex();
@@ -284,9 +280,7 @@ namespace FENLAFEN
         {
             if (hidDevice != null)
             {
-                var err = await SetFeature(hidDevice, hex);
-
-                return err;
+                return await SetFeature(hidDevice, hex);
             }
 
             // This returns 0 when no device is open, the same value a send can return, so the
@@ -298,9 +292,7 @@ namespace FENLAFEN
         {
             if (hidDevice != null)
             {
-                var err = await SetFeature(hidDevice, report);
-
-                return err;
+                return await SetFeature(hidDevice, report);
             }
 
             return 0;

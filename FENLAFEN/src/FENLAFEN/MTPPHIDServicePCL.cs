@@ -39,11 +39,6 @@ namespace FENLAFEN
             };
         }
 
-        ~MTPPHIDServicePCL()
-        {
-
-        }
-
         #region Protected Methods 
 
         
@@ -327,7 +322,7 @@ namespace FENLAFEN
                         {
                             // SET reply is 1, 0, report id; the index in command[2] is stored for
                             // later GETs.
-                            response[0] = 1;
+                            response[0] = ACK_RESPONSE_ID;
                             response[1] = 0;
                             // A command of exactly two bytes throws on command[2]; the catch
                             // returns false, so the command goes to the device instead.
@@ -413,10 +408,10 @@ namespace FENLAFEN
                     Task<uint> set= m_hidDevice.SetFeature(TelsaLio.utils.SubArray<byte>(data, 1));                    
                     // After a successful set, the ack is read from feature report ACK_RESPONSE_ID.
                     // A faulted or cancelled set produces no response.
-                    set.ContinueWith((Action<Task<uint>>)(setTask =>
+                    set.ContinueWith(setTask =>
                     {
                         getResponse(ACK_RESPONSE_ID);                        
-                    }), TaskContinuationOptions.OnlyOnRanToCompletion);
+                    }, TaskContinuationOptions.OnlyOnRanToCompletion);
                 }
             }
         }
@@ -505,12 +500,12 @@ namespace FENLAFEN
                 Task<Byte[]> featureTask = m_hidDevice.GetFeature((Byte)responseId);
                 
                 // Null or empty feature data is dropped. Faulted reads reach no handler.
-                featureTask.ContinueWith((Action<Task<Byte[]>>)(dataTask =>
+                featureTask.ContinueWith(dataTask =>
                 {
                     if ((dataTask.Result != null) && dataTask.Result.Length > 0)
                         if (m_commandDataHandler != null)
                             m_commandDataHandler(dataTask.Result);
-                }), TaskContinuationOptions.OnlyOnRanToCompletion);
+                }, TaskContinuationOptions.OnlyOnRanToCompletion);
             }
         }
         #endregion

@@ -21,7 +21,7 @@ namespace FENLAFEN
         private MTSliperOut OutFilter = new MTSliperOut();
        
         /// <summary>
-        /// Leading frame byte. getResponse sends 0x00, which matches GetFeatureByte.
+        /// Leading frame byte; getResponse sends GetFeatureByte.
         /// </summary>
         private enum SliperBytes { GetFeatureByte = 0, SetFeatureByte = 1, ResponseByte = 2, InputByte = 3 };
 
@@ -33,11 +33,6 @@ namespace FENLAFEN
             tcpDevice.OnDataReceived += tcpDevice_OnDataReceived;
 
             tcpDevice.OnError += tcpDevice_OnError;
-        }
-
-        ~MTPPNETServicePCL()
-        {
-
         }
 
         private void InFilter_OnDataReady(object sender, Byte[] e)
@@ -71,8 +66,8 @@ namespace FENLAFEN
             {
                 List<MTDeviceInformation> deviceNames = new List<MTDeviceInformation>();
                 MTDeviceInformation mtp = new MTDeviceInformation();
-                mtp.Address = "IP://" + "10.57.10.120";
-                mtp.Id = "IP://" + "10.57.10.120";
+                mtp.Address = TCP_HEADER + "10.57.10.120";
+                mtp.Id = TCP_HEADER + "10.57.10.120";
                 mtp.Name = "DynaPro@" + "10.57.10.120";
                 mtp.ProductId = 0x3004;
                 deviceNames.Add(mtp);
@@ -142,7 +137,7 @@ namespace FENLAFEN
         {
             // The reply arrives asynchronously through InFilter_OnDataReady, not as the result of
             // this call.
-            tcpDevice.Send(OutFilter.Convert(new Byte[] { 0x00, (Byte)responseId }));
+            tcpDevice.Send(OutFilter.Convert(new Byte[] { (Byte)SliperBytes.GetFeatureByte, (Byte)responseId }));
         }
     }
 }

@@ -23,10 +23,9 @@ namespace FENLAFEN
 			try
 			{
 				socket = new TcpClient();
-				string addr = address;
 				// The port is 26 unless the caller gives another. Any connect failure is
 				// swallowed and reported as false, and the unconnected client is closed.
-				await socket.ConnectAsync(addr, port);
+				await socket.ConnectAsync(address, port);
 				// The reader starts only after ConnectAsync succeeds, so it never reads from an
 				// unconnected socket.
 				readingTask = new Task(ReadingTaskAction);

@@ -162,9 +162,7 @@ namespace MTPPSCRAUtility
         {
             int nRtn = 0;
 
-            DateTime t1 = DateTime.Now;
-            DateTime t2 = t1.AddMilliseconds(timeout);
-            long startTime = t2.Ticks;
+            long deadline = DateTime.Now.AddMilliseconds(timeout).Ticks;
             nRtn = mIPAD.sendSpecialCommand(ToHexString(data));
             while (nRtn == 0 && !mDeviceAck.ContainsKey(data[0]))
             {
@@ -174,9 +172,7 @@ namespace MTPPSCRAUtility
                     // updateDeviceAck.
                     Monitor.Wait(this, 10);
                 }
-                DateTime t3 = DateTime.Now;
-                long stopTime = t3.Ticks;
-                if (stopTime > startTime)
+                if (DateTime.Now.Ticks > deadline)
                 {
                     nRtn = 1;
                     break;
@@ -217,8 +213,7 @@ namespace MTPPSCRAUtility
             try
             {
                 mIPAD?.endSession(0);
-                byte[] allData = new byte[0];
-                allData = File.ReadAllBytes(filename);
+                byte[] allData = File.ReadAllBytes(filename);
                 if (allData.Length > 0)
                 {
                     m_ui.initProgress(allData.Length);
@@ -226,7 +221,7 @@ namespace MTPPSCRAUtility
                     if (mIPAD != null)
                     {
                         byte[] startData = new byte[64];
-                        startData[0] = (byte)0x10;
+                        startData[0] = (byte)INST.ID.IPAD;
                         startData[1] = cmd;
                         startData[2] = 0x00;
                         startData[3] = (byte)(allData.Length & 0x00FF);
@@ -319,8 +314,7 @@ namespace MTPPSCRAUtility
         void updateIPADFW(byte cmd, byte option, string filename)
         {
             isThreadRun = true;
-            byte[] allData = new byte[0];
-            allData = File.ReadAllBytes(filename);
+            byte[] allData = File.ReadAllBytes(filename);
             m_ui.initProgress(allData.Length);
             if (mIPAD != null)
             {

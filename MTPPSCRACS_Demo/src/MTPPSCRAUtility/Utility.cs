@@ -93,8 +93,8 @@ namespace MTPPSCRAUtility
 				{
 					var strLen = deviceOpenString.IndexOf("//");
 					txtTcpIpAddr.Text = deviceOpenString.Substring(strLen + 2);
-					rb_usb.Checked = deviceOpenString.StartsWith("USB")? true: false;
-					rb_tcpip.Checked = rb_usb.Checked? false: true;
+					rb_usb.Checked = deviceOpenString.StartsWith("USB");
+					rb_tcpip.Checked = !rb_usb.Checked;
 
 				}
 				if (deviceOpened)
@@ -624,9 +624,9 @@ namespace MTPPSCRAUtility
 				// Stays no reset when neither option is checked.
 				IPADUtility.FWResetType ResetType = IPADUtility.FWResetType.FWUpdateNoReset;
 				
-				if (rbutUpdateNoRst.Checked == true)
+				if (rbutUpdateNoRst.Checked)
 					ResetType = IPADUtility.FWResetType.FWUpdateNoReset;
-				else if (rbutUpdateRst.Checked == true)
+				else if (rbutUpdateRst.Checked)
 					ResetType = IPADUtility.FWResetType.FWUpdateReset;
 
                 // Stamps the start time and starts the timer before sending, so the end time keeps

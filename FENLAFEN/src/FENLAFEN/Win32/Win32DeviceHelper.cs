@@ -132,7 +132,7 @@ namespace FENLAFEN.Win32
             // This first call passes no buffer and is expected to return false, filling detailSize
             // with the required size. A true result means no detail was obtained, so the path
             // stays null.
-            if (!Win32Device.SetupDiGetDeviceInterfaceDetail(hInfoSet, ref oInterface, IntPtr.Zero, (uint)0, ref detailSize, IntPtr.Zero)) //Get the needed struct size
+            if (!Win32Device.SetupDiGetDeviceInterfaceDetail(hInfoSet, ref oInterface, IntPtr.Zero, 0, ref detailSize, IntPtr.Zero)) //Get the needed struct size
             {
                 // Get the specific device
                 Win32Device.DeviceInterfaceDetailData tData = new Win32Device.DeviceInterfaceDetailData();

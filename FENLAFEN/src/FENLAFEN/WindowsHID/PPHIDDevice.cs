@@ -145,7 +145,7 @@ namespace FENLAFEN.WindowsHID
 							{
 								byte[] bufferToRead = new byte[256];
 								bufferToRead[0] = 0x01;
-								bool result = HidD_GetFeature(m_hHandle, bufferToRead, (int)bufferToRead.Length);
+								bool result = HidD_GetFeature(m_hHandle, bufferToRead, bufferToRead.Length);
 								// The reply is accepted only when GetFeature succeeds, byte 1 is
 								// not 0x86 and byte 2 is 0x02.
 								if (result && bufferToRead[1] != 0x86 && bufferToRead[2] == 0x02)
@@ -316,7 +316,6 @@ namespace FENLAFEN.WindowsHID
 					{
 						Action action = null;
 						{
-							var inputBasePTR = this;
 							// This copies only the bytes actually read, so a handler never sees a
 							// buffer that the next read overwrites.
 							var inputBuffer = new byte[nReadLength];
@@ -329,7 +328,7 @@ namespace FENLAFEN.WindowsHID
 								{
 									action = () =>
 									{
-										inputBasePTR.HandleInputReportDataReceived(inputBuffer);
+										HandleInputReportDataReceived(inputBuffer);
 									};
 								}
 								Task.Run(action);
@@ -431,23 +430,21 @@ namespace FENLAFEN.WindowsHID
 		{
 			bool result = false;
 
-			byte [] buffer = data;
-
 			// Read the report
 
-			result = HidD_GetFeature(m_hHandle, buffer, buffer.Length);
+			result = HidD_GetFeature(m_hHandle, data, data.Length);
 
 			if (result)
 			{
 				try
 				{
-					int nFeatureReportDataLength = buffer.Length;
+					int nFeatureReportDataLength = data.Length;
 
 					if (nFeatureReportDataLength > 0)
 					{
 						byte[] featureReportDataBuffer = new byte[nFeatureReportDataLength];
 
-						Array.Copy(buffer, 0, featureReportDataBuffer, 0, nFeatureReportDataLength);
+						Array.Copy(data, 0, featureReportDataBuffer, 0, nFeatureReportDataLength);
 
 						// Handle data
 
